@@ -51,7 +51,7 @@ namespace PokeTrainer
             var active = party.activeMaster ? party.activeMaster.GetBody() : null;
             if (active && active.healthComponent) active.healthComponent.HealFraction(0.5f, default);
             // Everyone was down? Put a Pokemon out.
-            if (!party.activeMaster && party.members.Count > 0) party.SendOut(party.NextHealthy(-1), forced: true);
+            if (!party.activeMaster && party.members.Count > 0) party.SendOut(party.NextHealthy(-1), announce: true);
             HealBurst(go.transform.position, party);
             Plugin.Say("<color=#8fd16a>The shrine's warmth revives your Pokemon!</color>");
         }

@@ -266,7 +266,7 @@ namespace PokeTrainer
                 def.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, stacks);
             }
 
-            if (m.elite != EliteIndex.None)
+            if (m.elite != EquipmentIndex.None)
             {
                 var elInv = def.inventory;
                 var loc = new EquipmentLocation { slot = elInv.activeEquipmentSlot,

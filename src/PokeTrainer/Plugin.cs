@@ -306,7 +306,7 @@ namespace PokeTrainer
             Voice.Init();
             TeleporterInteraction.onTeleporterChargedGlobal += _ =>
             {
-                Voice.Say("stadium.stageclear", 1f, urgent: true);
+                Voice.Say("stadium.stageclear", 1f, priority: true);
                 Voice.Reply("ash.teleporter", 0.8f, 1.9f);
             };
             TeleporterInteraction.onTeleporterBeginChargingGlobal += _ => Voice.Say("stadium.tpstart", 0.8f);
@@ -315,7 +315,7 @@ namespace PokeTrainer
             Run.onServerGameOver += (run, ending) =>
             {
                 if (ending != null && ending.isWin)
-                    Voice.Say("stadium.champion", 1f, urgent: true);
+                    Voice.Say("stadium.champion", 1f, priority: true);
             };
             GlobalEventManager.onDeathProcServer += TrainerParty.OnCharacterDeathGlobal;
             CharacterBody.onBodyStartGlobal += OnBodyStart;
@@ -387,12 +387,12 @@ namespace PokeTrainer
                 if (altHeld || !QuickSwapKeys.Value)
                 {
                     if (n < 4)
-                        Net.SendToServer(new TrainerOrderMsg(body.netId, TrainerOrderMsg.Order.SetPriority, default, (byte)n));
+                        Net.SendToServer(new TrainerOrderMsg(body.netId, TrainerOrderMsg.Order.Priority, default, (byte)n));
                 }
                 else
                 {
                     Hud.Selected = n;
-                    Net.SendToServer(new TrainerOrderMsg(body.netId, TrainerOrderMsg.Order.CycleMove, default, (byte)n));
+                    Net.SendToServer(new TrainerOrderMsg(body.netId, TrainerOrderMsg.Order.QuickSwap, default, (byte)n));
                 }
             }
             if (Pad.Down(Pad.B.Left) || Pad.Down(Pad.B.Right))
@@ -411,7 +411,7 @@ namespace PokeTrainer
                     && mine.active >= 0 && mine.active < mine.members.Count)
                 {
                     int p = (mine.members[mine.active].priority + 1) % 4;
-                    Net.SendToServer(new TrainerOrderMsg(body.netId, TrainerOrderMsg.Order.SetPriority,
+                    Net.SendToServer(new TrainerOrderMsg(body.netId, TrainerOrderMsg.Order.Priority,
                         default, (byte)p));
                 }
             }

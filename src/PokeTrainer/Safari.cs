@@ -586,7 +586,7 @@ namespace PokeTrainer
                     TrainerParty w = m ? TrainerParty.Get(m) : null;
                     if (w && w.members.Count > 0 && !w.activeMaster)
                     {   // send the trainer's Pokemon back out when the Safari ends
-                        w.SendOut(w.NextHealthy(), true);
+                        w.SendOut(w.NextHealthy(-1), true);
                     }
                 }
                 if (announce)

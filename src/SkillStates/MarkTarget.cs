@@ -18,7 +18,7 @@ namespace PokeTrainer.SkillStates
             CharacterBody hit = Aim.FindTarget(this, 150f, 10f) ?? Aim.FindPokemon(this, 80f, 25f);
             Hud.LocalMark = hit;   // immediate local feedback
             Net.SendToServer(new TrainerOrderMsg(base.characterBody.netId,
-                TrainerOrderMsg.Order.Mark, hit ? hit.netId : default(NetworkInstanceId), 0));
+                TrainerOrderMsg.Order.Target, hit ? hit.netId : default(NetworkInstanceId), 0));
         }
 
         public override void FixedUpdate()
