@@ -306,6 +306,7 @@ namespace PokeTrainer
         {
             Plugin.Instance.StartCoroutine(RingCo(pos, c, from, to, life, normal, tex));
         }
+        public static void Ring(Vector3 pos, Color c, float from, float to, float life, string tex="ring") => Ring(pos, c, from, to, life, Vector3.up, tex);
 
         private static IEnumerator RingCo(Vector3 pos, Color c, float from, float to, float life, Vector3 normal, string tex)
         {

@@ -110,11 +110,11 @@ namespace PokeTrainer
                 foreach (var mf in bld.GetComponentsInChildren<MeshFilter>(true))
                 {
                     if (!mf.sharedMesh) continue;
-                    var mb = mf.sharedMesh.bounds;
+                    var fb = mf.sharedMesh.bounds;
                     var m = w2l * mf.transform.localToWorldMatrix;
                     for (int corner = 0; corner < 8; corner++)
                     {
-                        Vector3 p = mb.center + Vector3.Scale(mb.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
+                        Vector3 p = fb.center + Vector3.Scale(fb.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
                         Vector3 lp = m.MultiplyPoint3x4(p);
                         if (!gotBounds) { b = new Bounds(lp, Vector3.zero); gotBounds = true; }
                         else b.Encapsulate(lp);
