@@ -1,0 +1,71 @@
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using PokeTrainer;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PokeTrainer.Tests
+{
+    // The mod loaded once per test process, as the start loads it: a game folder, the chainloader, the game's boot.
+    public static class Game
+    {
+        static bool booted;
+
+        public static void Boot()
+        {
+            if (booted) return;
+            booted = true;
+            string root = Path.Combine(Path.GetTempPath(), "poketrainer-tests-" + System.Environment.ProcessId);
+            Paths.SetGameRoot(root);
+            string dir = Path.Combine(Paths.PluginPath, "PokeTrainer");
+            Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            BepInEx.Logging.Logger.WriteToConsole = false;
+            GameFlow.Init();
+            Assert.NotNull(Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(dir, "PokeTrainer.dll")));
+            Frames.Step();
+            GameFlow.Boot();
+            Frames.Run(0.2f);
+        }
+
+        // A fresh run with the local player as the trainer; the body once it stands.
+        public static CharacterBody NewRun(bool oak = false)
+        {
+            Boot();
+            Plugin.SkipOakDelivery.Value = !oak;
+            GameFlow.spawnMonsters = false;
+            GameFlow.StartRun(TrainerSurvivor.Survivor);
+            Frames.Run(0.5f);
+            return Me;
+        }
+
+        // A run whose trainer already has this starter out beside them.
+        public static TrainerParty RunWith(string starter)
+        {
+            var me = NewRun();
+            var party = TrainerParty.Get(me.master);
+            party.AddStarter(starter);
+            Frames.Run(1f);
+            return party;
+        }
+
+        public static CharacterBody Me => LocalUserManager.GetFirstLocalUser()?.cachedBody;
+
+        public static void Press(KeyCode key, params KeyCode[] with)
+        {
+            foreach (var k in with) Input.Hold(k);
+            Input.Press(key);
+            Frames.Run(0.1f);
+            foreach (var k in with) Input.Release(k);
+        }
+
+        public static string Screen => string.Join("\n", GUI.LastFrame.Select(x => x.text));
+        public static string Chat => string.Join("\n", RoR2.Chat.readOnlyLog);
+        public static string Log => string.Join("\n", BepInEx.Logging.Logger.Lines);
+    }
+}
