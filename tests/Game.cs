@@ -15,6 +15,7 @@ namespace PokeTrainer.Tests
     public static class Game
     {
         static bool booted;
+        static int chatFrom, logFrom;
 
         public static void Boot()
         {
@@ -37,21 +38,14 @@ namespace PokeTrainer.Tests
         public static CharacterBody NewRun(bool oak = false)
         {
             Boot();
+            UnityEngine.Random.InitState(7);
+            chatFrom = RoR2.Chat.readOnlyLog.Count;
+            logFrom = BepInEx.Logging.Logger.Lines.Count;
             Plugin.SkipOakDelivery.Value = !oak;
             GameFlow.spawnMonsters = false;
-            GameFlow.StartRun(TrainerSurvivor.Survivor);
+            GameFlow.StartRun(TrainerSurvivor.Survivor, "golemplains", 7);
             Frames.Run(0.5f);
             return Me;
-        }
-
-        // A run whose trainer already has this starter out beside them.
-        public static TrainerParty RunWith(string starter)
-        {
-            var me = NewRun();
-            var party = TrainerParty.Get(me.master);
-            party.AddStarter(starter);
-            Frames.Run(1f);
-            return party;
         }
 
         public static CharacterBody Me => LocalUserManager.GetFirstLocalUser()?.cachedBody;
@@ -65,7 +59,8 @@ namespace PokeTrainer.Tests
         }
 
         public static string Screen => string.Join("\n", GUI.LastFrame.Select(x => x.text));
-        public static string Chat => string.Join("\n", RoR2.Chat.readOnlyLog);
-        public static string Log => string.Join("\n", BepInEx.Logging.Logger.Lines);
+        // What the chat and the log said since the run started
+        public static string Chat => string.Join("\n", RoR2.Chat.readOnlyLog.Skip(chatFrom));
+        public static string Log => string.Join("\n", BepInEx.Logging.Logger.Lines.Skip(logFrom));
     }
 }

@@ -14,7 +14,7 @@ namespace PokeTrainer.Tests
         {
             var me = Game.NewRun(oak: true);
             Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg")));
-            Assert.DoesNotContain("Error", Game.Log);
+            Assert.DoesNotContain(BepInEx.Logging.Logger.Lines, l => l.Contains("Error"));
             Frames.Run(8f);
             var balls = Object.FindObjectsOfType<StarterBall>();
             Assert.Equal(3, balls.Length);

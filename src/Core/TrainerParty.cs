@@ -116,16 +116,16 @@ namespace PokeTrainer
         public void AddStarter(string dex)
         {
             hasStarter = true;
-            members.Insert(0, new PartyMember { dex = dex, isStarter = true, level = 5, kills = KillsFor(5) });
             if (activeMaster) Recall();
+            members.Insert(0, new PartyMember { dex = dex, isStarter = true, level = 5, kills = KillsFor(5) });
             SendOut(0, true);
         }
 
         public void AddStarterFromPc(string dex, bool shiny, bool alreadySaved)
         {
             hasStarter = true;
-            members.Insert(0, new PartyMember { dex = dex, shiny = shiny, isStarter = true, level = 5, kills = KillsFor(5), saved = alreadySaved });
             if (activeMaster) Recall();
+            members.Insert(0, new PartyMember { dex = dex, shiny = shiny, isStarter = true, level = 5, kills = KillsFor(5), saved = alreadySaved });
             SendOut(0, true);
         }
 

@@ -64,12 +64,12 @@ namespace PokeTrainer
         }
 
         // The ball to throw at target, or -1 for none. pick: -1 = automatic, else the ball chosen on the HUD
-        // (used while any are left). Automatic never spends a Master Ball: the better balls go to tougher
-        // targets, the cheap ones to the rest.
+        // (with none of it left nothing is thrown until another is picked). Automatic never spends a Master
+        // Ball: the better balls go to tougher targets, the cheap ones to the rest.
         public static int ChooseBall(Inventory inv, CharacterBody target, int pick)
         {
             if (!inv) return -1;
-            if (pick >= 0 && pick < balls.Length && inv.GetItemCountPermanent(balls[pick]) > 0) return pick;
+            if (pick >= 0) return pick < balls.Length && inv.GetItemCountPermanent(balls[pick]) > 0 ? pick : -1;
 
             int want = 0;
             var entry = target ? Pokedex.Get(Pokedex.TagOf(target.master)?.dex) : null;

@@ -124,7 +124,10 @@ namespace PokeTrainer
         static IEnumerator CameoLater(float wait)
         {
             cameoDone = true;
+            Run run = Run.instance;
+            int stage = run ? run.stageClearCount : -1;
             yield return new WaitForSeconds(wait);
+            if (!run || Run.instance != run || run.stageClearCount != stage) yield break;   // that stage (or run) is over
             var entry = Pokedex.Get(legend);
             CharacterBody trainer = PlayerCharacterMasterController.instances
                 .Select(p => p && p.master ? p.master.GetBody() : null).FirstOrDefault(b => b);

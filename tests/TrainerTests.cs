@@ -1,0 +1,204 @@
+using System.Linq;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace PokeTrainer.Tests
+{
+    // The trainer's kit as a player drives it: supplies, Throw Ball, Target, Go!, partners' statuses, the balance log.
+    public class TrainerTests
+    {
+        // A run whose trainer has this Pokemon out, after the random starter a skipped Oak gives (second in the party).
+        static TrainerParty With(string dex)
+        {
+            var party = TrainerParty.Get(Game.NewRun().master);
+            Frames.Run(1.5f);
+            Assert.True(party.hasStarter);
+            party.AddStarter(dex);
+            Frames.Run(1f);
+            return party;
+        }
+
+        internal static CharacterBody Wild(string dex, float ahead = 8f)
+        {
+            var me = Game.Me;
+            var m = Encounters.SpawnWild(Pokedex.Get(dex), me.footPosition + Vector3.forward * ahead, false, false);
+            Frames.Run(0.5f);
+            return m.GetBody();
+        }
+
+        static void AimAt(CharacterBody me, CharacterBody target) =>
+            me.inputBank.aimDirection = (target.corePosition - me.inputBank.aimOrigin).normalized;
+
+        [Fact]
+        public void TrainerStartsWithBallsPotionsAndReviveThatStayOffThePartner()
+        {
+            var party = With("Pikachu");
+            var inv = Game.Me.inventory;
+            Assert.Equal(Plugin.StartingBalls.Value, inv.GetItemCountPermanent(TrainerItems.PokeBall));
+            Assert.Equal(Plugin.StartingPotions.Value, inv.GetItemCountPermanent(TrainerItems.Potion));
+            Assert.Equal(Plugin.StartingRevives.Value, inv.GetItemCountPermanent(TrainerItems.Revive));
+            Assert.True(Plugin.StartingBalls.Value > 0 && Plugin.StartingPotions.Value > 0 && Plugin.StartingRevives.Value > 0);
+            Assert.Equal(0, party.activeMaster.inventory.GetItemCountPermanent(TrainerItems.PokeBall));
+        }
+
+        [Fact]
+        public void ThrowBallAtAWeakenedWildPokemonSpendsABallAndCatchesIt()
+        {
+            float rate = Plugin.CatchRateMultiplier.Value;
+            try
+            {
+                Plugin.CatchRateMultiplier.Value = 100f;
+                Hud.BallPick = -1;
+                var party = With("Pikachu");
+                var me = Game.Me;
+                var wild = Wild("Rattata");
+                var partner = party.activeMaster.GetBody();
+                wild.healthComponent.TakeDamage(new DamageInfo { attacker = partner.gameObject, damage = 1e6f, position = wild.corePosition });
+                Assert.True(Weaken.IsWeak(wild) && wild.healthComponent.alive);
+
+                int balls = TrainerItems.TotalBalls(me.inventory);
+                AimAt(me, wild);
+                Game.Press(KeyCode.Mouse1);
+                Frames.Run(0.5f);
+                Assert.Equal(balls - 1, TrainerItems.TotalBalls(me.inventory));
+                Frames.Run(8f);
+                Assert.Contains("Gotcha! ", Game.Chat);
+                Assert.Contains(party.members, m => m.dex == "Rattata");
+            }
+            finally { Plugin.CatchRateMultiplier.Value = rate; }
+        }
+
+        [Fact]
+        public void PartnersStatusMovePutsTheMarkedWildPokemonToSleep()
+        {
+            var party = With("Jigglypuff");   // Sing is its first move
+            var wild = Wild("Rattata", 6f);
+            party.SetMark(wild);
+            for (int i = 0; i < 60 && !Status.IsAsleep(wild); i++) Frames.Run(0.1f);
+            Assert.True(Status.IsAsleep(wild));
+            Assert.Contains("fell asleep!", Game.Chat);
+        }
+
+        [Fact]
+        public void TargetSkillMarksTheEnemyInFront()
+        {
+            var party = With("Pikachu");
+            var me = Game.Me;
+            var enemy = new MasterSummon
+            {
+                masterPrefab = MasterCatalog.FindMasterPrefab("LemurianMaster"),
+                position = me.footPosition + Vector3.forward * 20f,
+                teamIndexOverride = TeamIndex.Monster
+            }.Perform().GetBody();
+            AimAt(me, enemy);
+            Game.Press(KeyCode.Mouse0);
+            Frames.Run(0.3f);
+            Assert.Equal(enemy, Hud.LocalMark);
+            Assert.Equal(enemy, party.markedTarget);
+        }
+
+        [Fact]
+        public void GoSendsOutTheMemberSelectedOnTheHud()
+        {
+            var party = With("Pikachu");
+            var first = party.activeMaster;
+            Hud.Selected = 1;
+            Game.Press(KeyCode.R);
+            Frames.Run(1f);
+            Assert.Equal(1, party.activeIndex);
+            Assert.True(party.activeMaster && party.activeMaster != first && party.activeMaster.GetBody());
+            Assert.False(first);
+        }
+
+        [Fact]
+        public void BalanceLogWritesStatsWithinThirtySeconds()
+        {
+            bool was = Plugin.BalanceLog.Value;
+            try
+            {
+                Plugin.BalanceLog.Value = true;
+                Game.NewRun();
+                int from = BepInEx.Logging.Logger.Lines.Count;
+                Frames.Run(30.1f);
+                Assert.Contains(BepInEx.Logging.Logger.Lines.Skip(from), l => l.Contains("[PT-STATS]") && l.Contains("balls "));
+            }
+            finally { Plugin.BalanceLog.Value = was; }
+        }
+    }
+
+    // The rules those jobs rest on.
+    public class TrainerRuleTests
+    {
+        [Fact]
+        public void ChooseBallNeverSpendsAMasterBallUnpickedAndHonoursAPickedBall()
+        {
+            Game.NewRun();
+            var inv = Game.Me.inventory;
+            inv.RemoveItemPermanent(TrainerItems.PokeBall, inv.GetItemCountPermanent(TrainerItems.PokeBall));
+            inv.GiveItemPermanent(TrainerItems.MasterBall, 1);
+            Assert.Equal(-1, TrainerItems.ChooseBall(inv, null, -1));   // automatic: Master stays
+            Assert.Equal(3, TrainerItems.ChooseBall(inv, null, 3));
+
+            inv.GiveItemPermanent(TrainerItems.PokeBall, 1);
+            inv.GiveItemPermanent(TrainerItems.UltraBall, 1);
+            Assert.Equal(-1, TrainerItems.ChooseBall(inv, null, 1));    // picked Great Ball ran out: no throw
+            Assert.Equal(0, TrainerItems.ChooseBall(inv, null, -1));   // the cheap one for a plain target
+            var boss = TrainerTests.Wild("Rattata");
+            boss.isChampion = true;
+            Assert.Equal(2, TrainerItems.ChooseBall(inv, boss, -1));    // the best one for a boss
+        }
+
+        [Fact]
+        public void CaptureRefusesNonPokemonAndOneAlreadyInABallOrWithNoBall()
+        {
+            Game.NewRun();
+            var me = Game.Me;
+            var lemurian = new MasterSummon
+            {
+                masterPrefab = MasterCatalog.FindMasterPrefab("LemurianMaster"),
+                position = me.footPosition + Vector3.forward * 6f,
+                teamIndexOverride = TeamIndex.Monster
+            }.Perform().GetBody();
+            Capture.ServerTryCapture(me, lemurian);
+            Assert.Equal("refused: not a Pokemon", Capture.LastNote);
+
+            var wild = TrainerTests.Wild("Rattata");
+            int balls = TrainerItems.TotalBalls(me.inventory);
+            Capture.ServerTryCapture(me, wild);
+            Assert.StartsWith("thrown", Capture.LastNote);
+            Capture.ServerTryCapture(me, wild);
+            Assert.Equal("refused: already in a ball", Capture.LastNote);
+            Assert.Equal(balls - 1, TrainerItems.TotalBalls(me.inventory));
+
+            var other = TrainerTests.Wild("Pidgey", 10f);
+            me.inventory.RemoveItemPermanent(TrainerItems.PokeBall, me.inventory.GetItemCountPermanent(TrainerItems.PokeBall));
+            Capture.ServerTryCapture(me, other);
+            Assert.StartsWith("refused: no ball", Capture.LastNote);
+            Assert.Contains("No ball to throw!", Game.Chat);
+        }
+
+        [Fact]
+        public void CanAfflictOnlyLiveUnafflictedTargetsWithAKnownShape()
+        {
+            Game.NewRun();
+            var wild = TrainerTests.Wild("Rattata");
+            Assert.False(Status.CanAfflict(wild, "burn"));
+            Assert.True(Status.CanAfflict(wild, "sleep"));
+
+            wild.GetComponent<SetStateOnHurt>().canBeStunned = false;
+            Object.DestroyImmediate(wild.master.GetComponent<RoR2.CharacterAI.BaseAI>());
+            Assert.False(Status.CanAfflict(wild, "sleep"));     // nothing to stop
+            Assert.True(Status.CanAfflict(wild, "paralyze"));
+
+            Assert.True(Status.Afflict(wild, "paralyze", Game.Me, false));
+            Assert.True(Status.IsConfusedOrParalyzed(wild));
+            Assert.False(Status.CanAfflict(wild, "paralyze"));  // one condition at a time
+
+            var other = TrainerTests.Wild("Pidgey", 10f);
+            other.healthComponent.Suicide(null);
+            Frames.Step();
+            Assert.False(Status.CanAfflict(other, "paralyze"));
+        }
+    }
+}
