@@ -64,24 +64,37 @@ namespace EntityStates
 
     public class Idle : EntityState { }
 
-    // The body's main state: turns held skill buttons into skill use.
+    // The body's main state: turns held skill buttons into skill use. A press seen in a frame is kept
+    // until the next fixed step, so a short tap isn't lost between two of them.
     public class GenericCharacterMain : BaseState
     {
+        readonly bool[] pressed = new bool[4];
+
+        public override void Update()
+        {
+            base.Update();
+            var ib = inputBank;
+            if (!ib) return;
+            pressed[0] |= ib.skill1.justPressed; pressed[1] |= ib.skill2.justPressed;
+            pressed[2] |= ib.skill3.justPressed; pressed[3] |= ib.skill4.justPressed;
+        }
+
         public override void FixedUpdate()
         {
             base.FixedUpdate();
             var sl = skillLocator;
             var ib = inputBank;
             if (!isAuthority || !sl || !ib) return;
-            Use(sl.primary, ib.skill1.down, ib.skill1.justPressed);
-            Use(sl.secondary, ib.skill2.down, ib.skill2.justPressed);
-            Use(sl.utility, ib.skill3.down, ib.skill3.justPressed);
-            Use(sl.special, ib.skill4.down, ib.skill4.justPressed);
+            Use(sl.primary, ib.skill1.down, ib.skill1.justPressed || pressed[0]);
+            Use(sl.secondary, ib.skill2.down, ib.skill2.justPressed || pressed[1]);
+            Use(sl.utility, ib.skill3.down, ib.skill3.justPressed || pressed[2]);
+            Use(sl.special, ib.skill4.down, ib.skill4.justPressed || pressed[3]);
+            System.Array.Clear(pressed, 0, 4);
         }
 
         static void Use(GenericSkill slot, bool down, bool justPressed)
         {
-            if (!slot || !down || !slot.skillDef) return;
+            if (!slot || !(down || justPressed) || !slot.skillDef) return;
             if (slot.skillDef.mustKeyPress && !justPressed) return;
             slot.ExecuteIfReady();
         }
