@@ -48,6 +48,25 @@ namespace PokeTrainer.Tests
             return Me;
         }
 
+        // A run whose trainer has this Pokemon out, ahead of the starter a skipped Oak gives.
+        public static TrainerParty With(string dex)
+        {
+            var party = TrainerParty.Get(NewRun().master);
+            Frames.Run(1.5f);
+            Assert.True(party.hasStarter);
+            party.AddStarter(dex);
+            Frames.Run(1f);
+            return party;
+        }
+
+        // A wild Pokemon that appeared ahead of the trainer.
+        public static CharacterBody Wild(string dex, float ahead = 8f)
+        {
+            var m = Encounters.SpawnWild(Pokedex.Get(dex), Me.footPosition + Vector3.forward * ahead, false, false);
+            Frames.Run(0.5f);
+            return m.GetBody();
+        }
+
         public static CharacterBody Me => LocalUserManager.GetFirstLocalUser()?.cachedBody;
 
         public static void Press(KeyCode key, params KeyCode[] with)

@@ -12,24 +12,6 @@ namespace PokeTrainer.Tests
     // Pokemon Center, Bill's PC, the catch window, type matchups and wild picks.
     public class RulesTests
     {
-        // A run whose trainer has this Pokemon out, ahead of the starter a skipped Oak gives.
-        static TrainerParty With(string dex)
-        {
-            var party = TrainerParty.Get(Game.NewRun().master);
-            Frames.Run(1.5f);
-            Assert.True(party.hasStarter);
-            party.AddStarter(dex);
-            Frames.Run(1f);
-            return party;
-        }
-
-        static CharacterBody Wild(string dex)
-        {
-            var m = Encounters.SpawnWild(Pokedex.Get(dex), Game.Me.footPosition + Vector3.forward * 8f, false, false);
-            Frames.Run(0.5f);
-            return m.GetBody();
-        }
-
         static void Hit(CharacterBody victim, CharacterBody by) =>
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = by ? by.gameObject : null, damage = 1e6f, position = victim.corePosition });
 
@@ -39,7 +21,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void PriorityOrderOverTheWireSetsTheStarMoveClampedToTheMoveset()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var me = Game.Me;
             new TrainerOrderMsg(me.netId, TrainerOrderMsg.Order.Priority, NetworkInstanceId.Invalid, 2).Send(NetworkDestination.Server);
             Assert.Equal(2, party.Active.priority);
@@ -49,7 +31,7 @@ namespace PokeTrainer.Tests
             Assert.Equal(Moves.SetFor("Pikachu").moves.Length - 1, party.Active.priority);
 
             // an order naming a body that is no trainer reaches no party
-            var wild = Wild("Rattata");
+            var wild = Game.Wild("Rattata");
             new TrainerOrderMsg(wild.netId, TrainerOrderMsg.Order.Priority, NetworkInstanceId.Invalid, 0).Send(NetworkDestination.Server);
             Assert.Null(wild.master.GetComponent<TrainerParty>());
         }
@@ -57,7 +39,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void PartySyncCarriesThePartyViewIntactToAClient()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var me = Game.Me;
             party.members[0].priority = 3;
             party.members[1].fainted = true; party.members[1].hp = 0f; party.members[1].level = 12; party.members[1].shiny = true;
@@ -81,7 +63,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void FaintedPartnerIsReplacedByTheNextHealthyOneAndNoneComesOutWhenAllHaveFainted()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var inv = Game.Me.inventory;
             inv.RemoveItemPermanent(TrainerItems.Revive, inv.GetItemCountPermanent(TrainerItems.Revive));
             Hit(party.activeMaster.GetBody(), null);
@@ -101,10 +83,10 @@ namespace PokeTrainer.Tests
         [Fact]
         public void KillsLevelThePartnerAndItEvolvesAtItsLevel()
         {
-            var party = With("Caterpie");
+            var party = Game.With("Caterpie");
             var m = party.Active;
             m.level = 6; m.kills = TrainerParty.KillsFor(7) - 1;
-            var wild = Wild("Caterpie");   // a species already owned is not spared for catching
+            var wild = Game.Wild("Caterpie");   // a species already owned is not spared for catching
             Hit(wild, party.activeMaster.GetBody());
             Assert.False(wild.healthComponent.alive);
             Assert.Equal(7, m.level);
@@ -138,7 +120,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void PokemonCenterHealsThePartyAndRefusesASecondVisitWithinThirtySeconds()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var me = Game.Me;
             var center = Object.FindObjectOfType<PokemonCenter>();
             var interactor = me.GetComponent<Interactor>();
@@ -161,7 +143,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void BillsPcDepositsAndWithdrawsButKeepsTheFighterAndTheLastPokemon()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             string other = party.members[1].dex;
             int saved = Journey.Pc.Count(s => s.dex == other);
 
@@ -187,9 +169,9 @@ namespace PokeTrainer.Tests
         [Fact]
         public void WeakWildPokemonTakesNoHitsUntilItsWindowEnds()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var partner = party.activeMaster.GetBody();
-            var wild = Wild("Rattata");
+            var wild = Game.Wild("Rattata");
             Hit(wild, partner);
             Assert.True(Weaken.IsWeak(wild));
             float hp = wild.healthComponent.health;
@@ -206,7 +188,7 @@ namespace PokeTrainer.Tests
         public void UnkillableBodySurvivesAnyHitAsWeakAndThenTakesNoDamage()
         {
             Game.NewRun();
-            var wild = Wild("Rattata");
+            var wild = Game.Wild("Rattata");
             Weaken.Unkillable.Add(wild);
             try
             {

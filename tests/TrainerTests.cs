@@ -8,32 +8,13 @@ namespace PokeTrainer.Tests
     // The trainer's kit as a player drives it: supplies, Throw Ball, Target, Go!, partners' statuses, the balance log.
     public class TrainerTests
     {
-        // A run whose trainer has this Pokemon out, after the random starter a skipped Oak gives (second in the party).
-        static TrainerParty With(string dex)
-        {
-            var party = TrainerParty.Get(Game.NewRun().master);
-            Frames.Run(1.5f);
-            Assert.True(party.hasStarter);
-            party.AddStarter(dex);
-            Frames.Run(1f);
-            return party;
-        }
-
-        internal static CharacterBody Wild(string dex, float ahead = 8f)
-        {
-            var me = Game.Me;
-            var m = Encounters.SpawnWild(Pokedex.Get(dex), me.footPosition + Vector3.forward * ahead, false, false);
-            Frames.Run(0.5f);
-            return m.GetBody();
-        }
-
         static void AimAt(CharacterBody me, CharacterBody target) =>
             me.inputBank.aimDirection = (target.corePosition - me.inputBank.aimOrigin).normalized;
 
         [Fact]
         public void TrainerStartsWithBallsPotionsAndReviveThatStayOffThePartner()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var inv = Game.Me.inventory;
             Assert.Equal(Plugin.StartingBalls.Value, inv.GetItemCountPermanent(TrainerItems.PokeBall));
             Assert.Equal(Plugin.StartingPotions.Value, inv.GetItemCountPermanent(TrainerItems.Potion));
@@ -50,9 +31,9 @@ namespace PokeTrainer.Tests
             {
                 Plugin.CatchRateMultiplier.Value = 100f;
                 Hud.BallPick = -1;
-                var party = With("Pikachu");
+                var party = Game.With("Pikachu");
                 var me = Game.Me;
-                var wild = Wild("Rattata");
+                var wild = Game.Wild("Rattata");
                 var partner = party.activeMaster.GetBody();
                 wild.healthComponent.TakeDamage(new DamageInfo { attacker = partner.gameObject, damage = 1e6f, position = wild.corePosition });
                 Assert.True(Weaken.IsWeak(wild) && wild.healthComponent.alive);
@@ -72,8 +53,8 @@ namespace PokeTrainer.Tests
         [Fact]
         public void PartnersStatusMovePutsTheMarkedWildPokemonToSleep()
         {
-            var party = With("Jigglypuff");   // Sing is its first move
-            var wild = Wild("Rattata", 6f);
+            var party = Game.With("Jigglypuff");   // Sing is its first move
+            var wild = Game.Wild("Rattata", 6f);
             party.SetMark(wild);
             for (int i = 0; i < 60 && !Status.IsAsleep(wild); i++) Frames.Run(0.1f);
             Assert.True(Status.IsAsleep(wild));
@@ -83,7 +64,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void TargetSkillMarksTheEnemyInFront()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var me = Game.Me;
             var enemy = new MasterSummon
             {
@@ -101,7 +82,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void GoSendsOutTheMemberSelectedOnTheHud()
         {
-            var party = With("Pikachu");
+            var party = Game.With("Pikachu");
             var first = party.activeMaster;
             Hud.Selected = 1;
             Game.Press(KeyCode.R);
@@ -144,7 +125,7 @@ namespace PokeTrainer.Tests
             inv.GiveItemPermanent(TrainerItems.UltraBall, 1);
             Assert.Equal(-1, TrainerItems.ChooseBall(inv, null, 1));    // picked Great Ball ran out: no throw
             Assert.Equal(0, TrainerItems.ChooseBall(inv, null, -1));   // the cheap one for a plain target
-            var boss = TrainerTests.Wild("Rattata");
+            var boss = Game.Wild("Rattata");
             boss.isChampion = true;
             Assert.Equal(2, TrainerItems.ChooseBall(inv, boss, -1));    // the best one for a boss
         }
@@ -163,7 +144,7 @@ namespace PokeTrainer.Tests
             Capture.ServerTryCapture(me, lemurian);
             Assert.Equal("refused: not a Pokemon", Capture.LastNote);
 
-            var wild = TrainerTests.Wild("Rattata");
+            var wild = Game.Wild("Rattata");
             int balls = TrainerItems.TotalBalls(me.inventory);
             Capture.ServerTryCapture(me, wild);
             Assert.StartsWith("thrown", Capture.LastNote);
@@ -171,7 +152,7 @@ namespace PokeTrainer.Tests
             Assert.Equal("refused: already in a ball", Capture.LastNote);
             Assert.Equal(balls - 1, TrainerItems.TotalBalls(me.inventory));
 
-            var other = TrainerTests.Wild("Pidgey", 10f);
+            var other = Game.Wild("Pidgey", 10f);
             me.inventory.RemoveItemPermanent(TrainerItems.PokeBall, me.inventory.GetItemCountPermanent(TrainerItems.PokeBall));
             Capture.ServerTryCapture(me, other);
             Assert.StartsWith("refused: no ball", Capture.LastNote);
@@ -182,7 +163,7 @@ namespace PokeTrainer.Tests
         public void CanAfflictOnlyLiveUnafflictedTargetsWithAKnownShape()
         {
             Game.NewRun();
-            var wild = TrainerTests.Wild("Rattata");
+            var wild = Game.Wild("Rattata");
             Assert.False(Status.CanAfflict(wild, "burn"));
             Assert.True(Status.CanAfflict(wild, "sleep"));
 
@@ -195,7 +176,7 @@ namespace PokeTrainer.Tests
             Assert.True(Status.IsConfusedOrParalyzed(wild));
             Assert.False(Status.CanAfflict(wild, "paralyze"));  // one condition at a time
 
-            var other = TrainerTests.Wild("Pidgey", 10f);
+            var other = Game.Wild("Pidgey", 10f);
             other.healthComponent.Suicide(null);
             Frames.Step();
             Assert.False(Status.CanAfflict(other, "paralyze"));
