@@ -69,7 +69,7 @@ namespace PokeTrainer
         // Species whose roamers are timid.
         static readonly HashSet<string> Timid = new()
         { "Pidgey", "Rattata", "Caterpie", "Weedle", "Abra", "Oddish", "Paras", "Diglett", "Ponyta",
-          "Eevee", "Chansey", "Exeggcute", "Spearow", "Doduo", "NidoranF", "NidoranM", "Meowth",
+          "Eevee", "Chansey", "Exeggcute", "Spearow", "Doduo", "Nidoran F", "Nidoran M", "Meowth",
           "Vulpix", "Farfetch'd", "Ditto" };
         void OnEnable() => Active.Add(this);
         void OnDisable() => Active.Remove(this);

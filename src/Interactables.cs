@@ -143,7 +143,7 @@ namespace PokeTrainer
 			foreach (CaughtBall b in System.Linq.Enumerable.ToList(waiting))
 				if (b && b.owner && b.member != null)
 				{
-					b.owner.box.Add(b.member);
+					b.owner.ToBox(b.member);
 					Plugin.Say(Plugin.Trainer(b.owner.trainer, b.member.DisplayName + " was sent to Bill's PC."));
 					b.member = null;
 				}

@@ -86,6 +86,22 @@ namespace PokeTrainer.Tests
         }
 
         [Fact]
+        public void SleepingSnorlaxBlocksTheTeleporterUntilOneHitWakesIt()
+        {
+            var me = ToGiftStage();
+            Frames.Run(11f, 0.25f);
+            var snorlax = CharacterBody.readOnlyInstancesList.Single(b => b.GetDisplayName() == "Snorlax");
+            var hands = me.GetComponent<Interactor>();
+            Assert.Equal(Interactability.ConditionsNotMet, TeleporterInteraction.instance.GetInteractability(hands));
+
+            snorlax.healthComponent.TakeDamage(new DamageInfo { damage = 1f, attacker = me.gameObject, position = snorlax.corePosition });
+            Assert.Contains("SNORLAX woke up!", Game.Chat);
+            Assert.True(snorlax.healthComponent.alive);
+            hands.AttemptInteraction(TeleporterInteraction.instance.gameObject);
+            Assert.False(TeleporterInteraction.instance.isIdle);
+        }
+
+        [Fact]
         public void CtrlF11PlaysTheLegendsCameo()
         {
             var me = Game.NewRun();

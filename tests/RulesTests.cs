@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
@@ -164,6 +165,23 @@ namespace PokeTrainer.Tests
             Assert.Empty(party.box);
             Assert.Equal(saved, Journey.Pc.Count(s => s.dex == other));
             Assert.True(party.activeMaster);   // the empty field was filled again
+        }
+
+        [Fact]
+        public void ACatchLeftInItsBallWithAFullPartyIsKeptInTheSavedPcWhenTheStageEnds()
+        {
+            var party = Game.With("Pikachu");
+            while (party.members.Count < TrainerParty.MaxSize) party.members.Add(new PartyMember { dex = "Rattata", level = 5 });
+            string file = Path.Combine(BepInEx.Paths.ConfigPath, "PokeTrainer.pc.txt");
+            int kept = File.Exists(file) ? File.ReadAllLines(file).Count(l => l == "Onix|0") : 0;
+
+            party.AddCaught(new PartyMember { dex = "Onix", level = 7 }, Game.Me.footPosition + Vector3.forward * 3f);
+            Assert.Single(Object.FindObjectsOfType<CaughtBall>());
+            GameFlow.NextStage();
+            Frames.Run(0.2f);
+            Assert.Contains("Onix was sent to Bill's PC.", Game.Chat);
+            Assert.Equal(new[] { "Onix" }, party.box.Select(m => m.dex));
+            Assert.Equal(kept + 1, File.ReadAllLines(file).Count(l => l == "Onix|0"));
         }
 
         [Fact]

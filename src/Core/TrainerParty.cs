@@ -129,7 +129,7 @@ namespace PokeTrainer
             SendOut(0, true);
         }
 
-        void ToBox(PartyMember m)
+        public void ToBox(PartyMember m)
         {
             box.Add(m);
             Remember(m);
@@ -156,7 +156,7 @@ namespace PokeTrainer
             {
                 if (dropAt == null)
                 {
-                    box.Add(m);
+                    ToBox(m);
                     Plugin.Say(Plugin.Trainer(trainer, m.DisplayName + " was sent to Bill's PC."));
                 }
                 else

@@ -14,7 +14,7 @@ namespace PokeTrainer
         static CharacterBody body;
         static bool awake;
 
-        public static bool Blocking => body && body.healthComponent && body.healthComponent.alive;
+        public static bool Blocking => !awake && body && body.healthComponent && body.healthComponent.alive;
 
         public static void Init()
         {
