@@ -77,6 +77,14 @@ namespace PokeTrainer.Tests
             foreach (var k in with) Input.Release(k);
         }
 
+        // Clicks the top of a text on screen, inside the button it names.
+        public static void Click(string text)
+        {
+            var r = GUI.LastFrame.Last(x => x.text == text).rect;
+            GUI.QueueClick(new Vector2(r.x + r.width / 2f, r.y + 4f));
+            Frames.Run(0.1f);
+        }
+
         public static string Screen => string.Join("\n", GUI.LastFrame.Select(x => x.text));
         // What the chat and the log said since the run started
         public static string Chat => string.Join("\n", RoR2.Chat.readOnlyLog.Skip(chatFrom));

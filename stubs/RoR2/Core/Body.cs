@@ -240,6 +240,7 @@ namespace RoR2
             body = b;
             if (b.teamComponent) b.teamComponent.teamIndex = teamIndex;
             b.isPlayerControlled = playerCharacterMasterController;
+            if (b.isPlayerControlled) b.skinIndex = GameFlow.skinIndex;
             if (b.characterDirection) b.characterDirection.forward = rotation * Vector3.forward;
             b.RecalculateStats();
             if (b.healthComponent) b.healthComponent.health = b.maxHealth;

@@ -20,6 +20,8 @@ namespace RoR2
         // Where the players' bodies appear on each stage.
         public static Vector3 spawnPoint = Vector3.zero;
         public static bool spawnMonsters = true;
+        // The loadout's skin the players' bodies spawn with.
+        public static uint skinIndex;
 
         // Before any plugin loads: the game's own objects, content and the one local player.
         public static void Init(string userName = "Player")
@@ -51,7 +53,7 @@ namespace RoR2
         public static Run StartRun(SurvivorDef survivor, string sceneName = "golemplains", ulong seed = 0)
         {
             Init();
-            if (Run.instance) EndRun();
+            if (Run.instance) { EndRun(); LeaveRun(); }
             SelectSurvivor(survivor);
             var runObject = Keep(new GameObject("ClassicRun(Clone)"));
             var run = runObject.AddComponent<Run>();
@@ -84,11 +86,18 @@ namespace RoR2
             LoadStage(sceneName);
         }
 
+        // The run ends with the win or the loss ending; its game-over report stays up until LeaveRun.
         public static void EndRun(bool win = false)
         {
             var run = Run.instance;
+            if (run && !run.isGameOverServer) run.BeginGameOver(win ? RoR2Content.GameEndings.MainEnding : RoR2Content.GameEndings.StandardLoss);
+        }
+
+        // Out of the run (and its game-over report) to the lobby.
+        public static void LeaveRun()
+        {
+            var run = Run.instance;
             if (!run) return;
-            if (!run.isGameOverServer) run.BeginGameOver(win ? RoR2Content.GameEndings.MainEnding : RoR2Content.GameEndings.StandardLoss);
             foreach (var p in PlayerCharacterMasterController.instances.ToArray())
                 if (p) UnityEngine.Object.DestroyImmediate(p.gameObject);
             UnityEngine.Object.DestroyImmediate(run.gameObject);
