@@ -167,7 +167,7 @@ static class Host
         var target = Interactables().Where(m => name == null || m.gameObject.name.Contains(name, StringComparison.OrdinalIgnoreCase)).OrderBy(m => Vector3.Distance(m.transform.position, me.footPosition)).FirstOrDefault();
         if (!target) { Console.WriteLine("  nothing to use"); return; }
         Console.WriteLine("  walking to " + target.gameObject.name);
-        for (float t = 0; t < 20f && target && Flat(target.transform.position - me.footPosition).magnitude > 1.5f; t += 1f / 60f)
+        for (float t = 0; t < 60f && target && Flat(target.transform.position - me.footPosition).magnitude > 1.5f; t += 1f / 60f)
         {
             var d = Flat(target.transform.position - me.footPosition);
             Set(KeyCode.W, d.z > 0.3f); Set(KeyCode.S, d.z < -0.3f); Set(KeyCode.D, d.x > 0.3f); Set(KeyCode.A, d.x < -0.3f);
