@@ -28,6 +28,7 @@ namespace PokeTrainer.Tests
             Directory.CreateDirectory(Paths.ConfigPath);
             BepInEx.Logging.Logger.WriteToConsole = false;
             GameFlow.Init();
+            Assert.NotNull(Chainloader.LoadPlugin(typeof(PokemonTrainer.PokemonTrainerPlugin), Path.Combine(Paths.PluginPath, "Garterio-PokemonTrainer", "PokemonTrainer.dll")));
             Assert.NotNull(Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(dir, "PokeTrainer.dll")));
             Frames.Step();
             GameFlow.Boot();

@@ -181,5 +181,26 @@ namespace PokeTrainer.Tests
             Frames.Step();
             Assert.False(Status.CanAfflict(other, "paralyze"));
         }
+
+        [Fact]
+        public void GarteriosSixSkinsAreRebuiltWithGiovanniAndTheChosenSkinShowsOnlyItsTrainer()
+        {
+            Game.Boot();
+            var boot = string.Join("\n", BepInEx.Logging.Logger.Lines);
+            Assert.Contains("Using the trainer model from Garterio's Pokemon Trainer", boot);
+            Assert.Contains("Rebuilt 6 trainer skins on our own model.", boot);
+            Assert.Contains("Trainer skin 5: Giovanni (skinVeteran_PokeMaster)", boot);
+
+            var prefab = TrainerSurvivor.BodyPrefab.GetComponent<CharacterBody>();
+            prefab.skinIndex = 2;   // the body spawns with the loadout's skin
+            try
+            {
+                var me = Game.NewRun();
+                var shown = me.modelLocator.modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>(false).Select(r => r.name);
+                Assert.Equal(new[] { "mistyBody" }, shown);
+                Assert.Equal("misty", Voice.TrainerKey());
+            }
+            finally { prefab.skinIndex = 0; }
+        }
     }
 }

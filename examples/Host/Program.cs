@@ -27,8 +27,13 @@ static class Host
         Directory.CreateDirectory(Paths.ConfigPath);
         foreach (string dll in new[] { "PokeTrainer.dll", "NAudio.Core.dll", "NAudio.WinMM.dll", "NVorbis.dll" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(pluginDir, dll), true);
+        // Garterio's Pokemon Trainer sits beside it; the chainloader loads it first, as PokeTrainer's soft dependency.
+        string garterio = Path.Combine(Paths.PluginPath, "Garterio-PokemonTrainer", "PokemonTrainer.dll");
+        Directory.CreateDirectory(Path.GetDirectoryName(garterio));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "PokemonTrainer.dll"), garterio, true);
 
         GameFlow.Init();
+        Chainloader.LoadFrom(garterio);
         var plugin = Chainloader.LoadFrom(Path.Combine(pluginDir, "PokeTrainer.dll")).FirstOrDefault(p => p.Info.Metadata.GUID == "sollavik.poketrainer");
         if (!plugin) { Console.WriteLine("PokeTrainer did not load."); return 1; }
         Frames.Step();

@@ -310,6 +310,7 @@ namespace PokeTrainer
                 Voice.Reply("ash.teleporter", 0.8f, 1.9f);
             };
             TeleporterInteraction.onTeleporterBeginChargingGlobal += _ => Voice.Say("stadium.tpstart", 0.8f);
+            RoR2Application.onLoad += TrainerVoice.RenameSkins;
             RoR2Application.onLoad += TrainerLooks.RenameSkins;
             TrainerLooks.Init();
             Run.onServerGameOver += (run, ending) =>

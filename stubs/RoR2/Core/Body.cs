@@ -116,6 +116,9 @@ namespace RoR2
         {
             RecalculateStats();
             if (healthComponent && healthComponent.health <= 0f && !healthComponent.died) healthComponent.health = maxHealth;
+            // The model wears the skin the body spawned with.
+            var skins = modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<ModelSkinController>() : null;
+            if (skins) skins.ApplySkin((int)skinIndex);
             onBodyStartGlobal?.Invoke(this);
         }
 
