@@ -191,8 +191,7 @@ namespace PokeTrainer.Tests
             Assert.Contains("Rebuilt 6 trainer skins on our own model.", boot);
             Assert.Contains("Trainer skin 5: Giovanni (skinVeteran_PokeMaster)", boot);
 
-            var prefab = TrainerSurvivor.BodyPrefab.GetComponent<CharacterBody>();
-            prefab.skinIndex = 2;   // the body spawns with the loadout's skin
+            GameFlow.skinIndex = 2;   // the loadout's skin, picked in character select
             try
             {
                 var me = Game.NewRun();
@@ -200,7 +199,7 @@ namespace PokeTrainer.Tests
                 Assert.Equal(new[] { "mistyBody" }, shown);
                 Assert.Equal("misty", Voice.TrainerKey());
             }
-            finally { prefab.skinIndex = 0; }
+            finally { GameFlow.skinIndex = 0; }
         }
     }
 }
