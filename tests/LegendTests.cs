@@ -90,15 +90,20 @@ namespace PokeTrainer.Tests
         {
             var me = ToGiftStage();
             Frames.Run(11f, 0.25f);
-            var snorlax = CharacterBody.readOnlyInstancesList.Single(b => b.GetDisplayName() == "Snorlax");
+            var tele = TeleporterInteraction.instance;
+            // (a Snorlax placed late for a run that ended in an earlier test may sleep beside it)
+            var sleeping = CharacterBody.readOnlyInstancesList.Where(b => b.GetDisplayName() == "Snorlax"
+                && Vector3.Distance(b.footPosition, tele.transform.position) < 10f).ToList();
+            Assert.NotEmpty(sleeping);
             var hands = me.GetComponent<Interactor>();
-            Assert.Equal(Interactability.ConditionsNotMet, TeleporterInteraction.instance.GetInteractability(hands));
+            Assert.Equal(Interactability.ConditionsNotMet, tele.GetInteractability(hands));
 
-            snorlax.healthComponent.TakeDamage(new DamageInfo { damage = 1f, attacker = me.gameObject, position = snorlax.corePosition });
+            foreach (var snorlax in sleeping)
+                snorlax.healthComponent.TakeDamage(new DamageInfo { damage = 1f, attacker = me.gameObject, position = snorlax.corePosition });
             Assert.Contains("SNORLAX woke up!", Game.Chat);
-            Assert.True(snorlax.healthComponent.alive);
-            hands.AttemptInteraction(TeleporterInteraction.instance.gameObject);
-            Assert.False(TeleporterInteraction.instance.isIdle);
+            Assert.All(sleeping, snorlax => Assert.True(snorlax.healthComponent.alive));
+            hands.AttemptInteraction(tele.gameObject);
+            Assert.False(tele.isIdle);
         }
 
         [Fact]
