@@ -162,6 +162,8 @@ static class Host
                 + $" team {b.teamComponent?.teamIndex} hp {b.healthComponent?.health:0}/{b.healthComponent?.fullHealth:0}");
         foreach (var m in Interactables().OrderBy(m => Vector3.Distance(m.transform.position, from)))
             Console.WriteLine($"  [{m.gameObject.name}] {Vector3.Distance(m.transform.position, from):0.0} m");
+        foreach (var pod in UnityEngine.Object.FindObjectsOfType<VehicleSeat>())
+            Console.WriteLine($"  [{pod.gameObject.name}] {Vector3.Distance(pod.transform.position, from):0.0} m");
     }
 
     // The text of what is on screen: all of it, or only what is new since the last print.

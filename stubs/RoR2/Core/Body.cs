@@ -484,6 +484,29 @@ namespace RoR2
 
     public class RagdollController : MonoBehaviour { }
 
-    // Nobody arrives in a drop pod here, so no body is ever seated.
-    public class VehicleSeat : MonoBehaviour { }
+    // The drop pod's seat: it holds its passenger for the landing, then lets it step out in front of the pod.
+    public class VehicleSeat : MonoBehaviour
+    {
+        CharacterBody passenger;
+        float exitAt;
+
+        internal static void Land(CharacterBody body, float seconds)
+        {
+            var seat = new GameObject("SurvivorPod").AddComponent<VehicleSeat>();
+            seat.transform.position = body.footPosition;
+            seat.transform.rotation = body.transform.rotation;
+            seat.passenger = body;
+            seat.exitAt = Time.fixedTime + seconds;
+            body.currentVehicle = seat;
+        }
+
+        void FixedUpdate()
+        {
+            if (!passenger) return;
+            if (Time.fixedTime < exitAt) { passenger.transform.position = transform.position + Vector3.up * passenger.radius; return; }
+            passenger.currentVehicle = null;
+            TeleportHelper.TeleportBody(passenger, transform.position + transform.forward * 2f, false);
+            passenger = null;
+        }
+    }
 }

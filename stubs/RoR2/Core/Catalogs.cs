@@ -47,7 +47,7 @@ namespace RoR2
         static readonly List<GameObject> prefabs = new List<GameObject>();
         static readonly Dictionary<string, int> byName = new Dictionary<string, int>();
 
-        static readonly string[] flyers = { "Wisp", "Vulture", "Jellyfish", "FlyingVermin", "RoboBallMini", "RoboBallBoss", "Vagrant", "Bell", "Gravekeeper" };
+        static readonly string[] flyers = { "Drone", "Wisp", "Vulture", "Jellyfish", "FlyingVermin", "RoboBallMini", "RoboBallBoss", "Vagrant", "Bell", "Gravekeeper" };
         static readonly string[] champions = { "Titan", "BeetleQueen", "Vagrant", "ImpBoss", "ClayBoss", "RoboBallBoss", "Gravekeeper", "MagmaWorm",
             "ElectricWorm", "Scav", "Grandparent", "VoidRaidCrab", "Brother", "FalseSon", "MegaConstruct", "VoidMegaCrab" };
         static readonly string[] large = { "Golem", "Bison", "BeetleGuard", "ClayBruiser", "LemurianBruiser", "Parent", "GreaterWisp", "Nullifier", "VoidJailer" };
@@ -187,6 +187,18 @@ namespace RoR2
             var master = go.AddComponent<CharacterMaster>();
             master.bodyPrefab = bodyPrefab;
             go.AddComponent<BaseAI>();
+            // Its skill drivers: strike the current enemy up close, run it down from further off.
+            var strike = go.AddComponent<AISkillDriver>();
+            strike.customName = "Strike";
+            strike.skillSlot = SkillSlot.Primary;
+            strike.maxDistance = 8f;
+            strike.aimType = AISkillDriver.AimType.AtCurrentEnemy;
+            var chase = go.AddComponent<AISkillDriver>();
+            chase.customName = "Chase";
+            chase.skillSlot = SkillSlot.None;
+            chase.movementType = AISkillDriver.MovementType.ChaseMoveTarget;
+            chase.aimType = AISkillDriver.AimType.AtMoveTarget;
+            chase.shouldSprint = true;
             Register(go);
             return go;
         }

@@ -121,7 +121,11 @@ namespace RoR2
             stage.Begin(SceneCatalog.mostRecentSceneDef);
             int i = 0;
             foreach (var p in PlayerCharacterMasterController.instances.ToArray())
-                if (p && p.master) p.master.SpawnBody(spawnPoint + Vector3.right * 2f * i++, Quaternion.identity);
+            {
+                var body = p && p.master ? p.master.SpawnBody(spawnPoint + Vector3.right * 2f * i++, Quaternion.identity) : null;
+                // The run's first stage is reached in a drop pod.
+                if (body && run.stageClearCount == 0) VehicleSeat.Land(body, 5f);
+            }
         }
 
         // The game's assets asked for by address: bodies, masters and displays by name, chest drop tables.

@@ -243,7 +243,7 @@ namespace RoR2
         void OnDestroy() { if (instance == this) instance = null; }
     }
 
-    // Places the stage's teleporter and fires the populate event the mod listens to.
+    // Places the stage's teleporter, a Shrine of the Woods and a broken drone to buy, and fires the populate event the mod listens to.
     public class SceneDirector : MonoBehaviour
     {
         public static Action<SceneDirector> onPostPopulateSceneServer;
@@ -256,7 +256,24 @@ namespace RoR2
             var tp = new GameObject("Teleporter1(Clone)");
             tp.transform.position = teleporterPosition;
             tp.AddComponent<TeleporterInteraction>();
+            Place("ShrineHealing", new Vector3(-10f, 0f, -6f));
+            // Bought, the drone is repaired: a drone master joins the buyer's team.
+            var drone = Place("Drone1Broken", new Vector3(14f, 0f, -10f));
+            drone.costType = CostTypeIndex.Money;
+            drone.cost = Run.instance.GetDifficultyScaledCost(40);
+            drone.onDetailedPurchaseServer.AddListener((context, _) =>
+            {
+                new MasterSummon { masterPrefab = MasterCatalog.FindMasterPrefab("Drone1Master"), position = drone.transform.position, summonerBodyObject = context.activator }.Perform();
+                Destroy(drone.gameObject);
+            });
             onPostPopulateSceneServer?.Invoke(this);
+        }
+
+        static PurchaseInteraction Place(string name, Vector3 position)
+        {
+            var go = new GameObject(name + "(Clone)");
+            go.transform.position = position;
+            return go.AddComponent<PurchaseInteraction>();
         }
     }
 }
