@@ -196,6 +196,8 @@ static class Host
                 + $" team {b.teamComponent?.teamIndex} hp {b.healthComponent?.health:0}/{b.healthComponent?.fullHealth:0}");
         foreach (var m in Interactables().Concat(UnityEngine.Object.FindObjectsOfType<PokeTrainer.GrassPatch>()).OrderBy(m => Vector3.Distance(m.transform.position, from)))
             Console.WriteLine($"  [{m.gameObject.name}] {Vector3.Distance(m.transform.position, from):0.0} m");
+        foreach (var pod in UnityEngine.Object.FindObjectsOfType<VehicleSeat>())
+            Console.WriteLine($"  [{pod.gameObject.name}] {Vector3.Distance(pod.transform.position, from):0.0} m");
     }
 
     // Frames played as the player sees them: new screen text and 3D text over bodies printed as it appears.
