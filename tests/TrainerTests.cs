@@ -95,6 +95,7 @@ namespace PokeTrainer.Tests
         [Fact]
         public void BalanceLogWritesStatsWithinThirtySeconds()
         {
+            Game.Boot();
             bool was = Plugin.BalanceLog.Value;
             try
             {
