@@ -194,10 +194,9 @@ static class Host
         foreach (var b in CharacterBody.readOnlyInstancesList.OrderBy(b => Vector3.Distance(b.footPosition, from)))
             Console.WriteLine($"  {Language.GetString(b.baseNameToken)} ({b.name}) {Vector3.Distance(b.footPosition, from):0.0} m"
                 + $" team {b.teamComponent?.teamIndex} hp {b.healthComponent?.health:0}/{b.healthComponent?.fullHealth:0}");
-        foreach (var m in Interactables().Concat(UnityEngine.Object.FindObjectsOfType<PokeTrainer.GrassPatch>()).OrderBy(m => Vector3.Distance(m.transform.position, from)))
+        foreach (var m in Interactables().Concat(UnityEngine.Object.FindObjectsOfType<PokeTrainer.GrassPatch>())
+            .Concat(UnityEngine.Object.FindObjectsOfType<VehicleSeat>()).OrderBy(m => Vector3.Distance(m.transform.position, from)))
             Console.WriteLine($"  [{m.gameObject.name}] {Vector3.Distance(m.transform.position, from):0.0} m");
-        foreach (var pod in UnityEngine.Object.FindObjectsOfType<VehicleSeat>())
-            Console.WriteLine($"  [{pod.gameObject.name}] {Vector3.Distance(pod.transform.position, from):0.0} m");
     }
 
     // Frames played as the player sees them: new screen text and 3D text over bodies printed as it appears.
