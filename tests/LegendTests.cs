@@ -109,7 +109,9 @@ namespace PokeTrainer.Tests
         [Fact]
         public void CtrlF11PlaysTheLegendsCameo()
         {
-            var me = Game.NewRun();
+            var partner = Game.With("Pikachu").activeMaster.GetBody();
+            var me = Game.Me;
+            float hp = partner.healthComponent.health, myHp = me.healthComponent.health;
             int said = RoR2.Chat.readOnlyLog.Count;
             Plugin.DebugKeys.Value = true;
             try { Game.Press(KeyCode.F11, KeyCode.LeftControl); }
@@ -124,6 +126,9 @@ namespace PokeTrainer.Tests
             Frames.Run(7f);
             Assert.False(legend);
             Assert.DoesNotContain(CharacterBody.readOnlyInstancesList, HiddenLegend.IsRoaming);
+            // it only passed by: nobody was hurt
+            Assert.Equal(hp, partner.healthComponent.health);
+            Assert.Equal(myHp, me.healthComponent.health);
         }
 
         [Fact]

@@ -134,6 +134,7 @@ namespace PokeTrainer
             if (entry == null || !trainer) yield break;
             var dir = Quaternion.Euler(0, Random.Range(0f, 360f), 0) * Vector3.forward;
             var m = Encounters.SpawnWild(entry, Plugin.GroundAt(trainer.footPosition + dir * 25f) + Vector3.up, false, true);
+            if (m) foreach (var ai in m.GetComponents<RoR2.CharacterAI.BaseAI>()) ai.enabled = false;   // it only passes by
             for (float t = 0f; t < 3f && m && !m.GetBody(); t += 0.1f) yield return new WaitForSeconds(0.1f);
             var body = m ? m.GetBody() : null;
             if (!body) yield break;
