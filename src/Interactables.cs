@@ -69,7 +69,7 @@ namespace PokeTrainer
 		protected override bool KeepAvailable => true;
 		protected override void Purchased(CharacterBody body)
 		{
-			if (!TrainerSurvivor.IsTrainer(body.master)) { Plugin.Say(Plugin.Nurse("Sorry, we only treat Pokemon here!")); return; }
+			if (!TrainerSurvivor.IsTrainer(body.master)) { if (usedFree && pi.cost > 0) body.master.GiveMoney((uint)pi.cost); Plugin.Say(Plugin.Nurse("Sorry, we only treat Pokemon here!")); return; }
 			if (nextHeal.TryGetValue(body.master, out float ready) && Time.time < ready)
 			{
 				if (usedFree && pi.cost > 0) body.master.GiveMoney((uint)pi.cost);

@@ -152,8 +152,9 @@ namespace PokeTrainer
             var queue = new List<string>();
             foreach (var s in Station) if (s != start && File.Exists(Path.Combine(root, s + ".ogg"))) queue.Add(s);
             for (var i = queue.Count - 1; i > 0; i--) { var j = Random.Range(0, i + 1); (queue[i], queue[j]) = (queue[j], queue[i]); }
-            queue.Insert(0, start);
+            if (start.StartsWith("battle_") || File.Exists(Path.Combine(root, start + ".ogg"))) queue.Insert(0, start);
             var special = start.StartsWith("battle_");
+            if (queue.Count == 0) yield break;   // no station on disk
             for (var i = 0; Run.instance; i++)
             {
                 var t = queue[i % queue.Count];
@@ -209,7 +210,7 @@ namespace PokeTrainer
             var file = Path.Combine(root, name + ".ogg");
             if (!File.Exists(file)) return;
             playing = name;
-            var t = Track.Open(file, loop);
+            var t = Snd.Ready ? Track.Open(file, loop) : null;
             if (t == null || !Snd.Ready) return;
             if (old != null) old.stop = true;
             old = cur;

@@ -166,6 +166,7 @@ namespace PokeTrainer
                 Plugin.Say(Plugin.Oak("Now off you go! And do try to fill out that party!"));
                 Voice.Say("oak.allpicked", 1f, true);
                 Plugin.Instance.StartCoroutine(AshIntroLater());
+                Plugin.Instance.StartCoroutine(SafetyTip());
                 ResumeDirectors();
             }
         }

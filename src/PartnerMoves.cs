@@ -50,7 +50,7 @@ namespace PokeTrainer
             var body = master.GetBody();
             if (!body || !body.healthComponent || !body.healthComponent.alive) return;
             float now = Time.time;
-            if (now < globalReady) return;
+            if (now < globalReady || finishing) return;
             var target = FindTarget(body);
             var set = Set;
             int pick = -1;

@@ -330,6 +330,7 @@ namespace PokeTrainer
                 t += Time.deltaTime;
                 yield return null;
             }
+            Object.Destroy(m);
         }
 
         // a world-space line renderer for beams; the caller sets its points

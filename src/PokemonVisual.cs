@@ -150,6 +150,7 @@ public class PokemonVisual : MonoBehaviour
         custom = null;
         customAnimator = null;
         customBaseSet = false;
+        bottomOff = float.NaN;
         GameObject bundlePrefab = null;
         if (Pokedex.Bundle && !string.IsNullOrEmpty(e.model))
         {

@@ -92,7 +92,7 @@ namespace PokeTrainer
                     || !Wanted(victim, party))
                     { victim = null; party = null; }
             }
-            if (victim == null) { orig(self, di); return; }
+            if (victim == null) { if (self && di != null && IsWeak(self.body)) di.rejected = true; orig(self, di); return; }
 
             if (until.TryGetValue(victim, out float end))
             {

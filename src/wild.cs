@@ -22,7 +22,7 @@ namespace PokeTrainer
                 // wandering loose in a run that does not play him at all is
                 // the one surprise a player who never opted in should not get.
                 if (Interactables.AnyTrainerInRun())
-                    Plugin.Instance.StartCoroutine(MaybeLegendary());
+                    Plugin.Instance.StartCoroutine(MaybeLegendary(s));
             };
         }
 
@@ -73,14 +73,14 @@ namespace PokeTrainer
         }
 
         // Now and then a stage brings a wild legendary to a random player,
-        // one to five minutes in, unless the teleporter is already charged.
-        static IEnumerator MaybeLegendary()
+        // one to five minutes in, unless the teleporter is already charged or the stage is left.
+        static IEnumerator MaybeLegendary(Stage stage)
         {
             if (Random.value > Plugin.LegendaryChance.Value) yield break;
             yield return new WaitForSeconds(Random.Range(60f, 300f));
             var bodies = PlayerCharacterMasterController.instances
                 .Select(p => (p && p.master) ? p.master.GetBody() : null).Where(b => b).ToList();
-            if (bodies.Count == 0 || (TeleporterInteraction.instance && TeleporterInteraction.instance.isCharged))
+            if (bodies.Count == 0 || Stage.instance != stage || (TeleporterInteraction.instance && TeleporterInteraction.instance.isCharged))
                 yield break;
             Encounters.RandomLegendary(bodies[Random.Range(0, bodies.Count)].footPosition);
         }

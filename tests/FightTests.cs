@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PokeTrainer.Tests
 {
-    // Fights as the monsters' AI plays them: a partner's potion and faint, the trainer's blackout, the stage's shrine and drone.
+    // Fights as the monsters' AI plays them: a partner's potion and faint, a tag team, the trainer's blackout, the stage's shrine and drone.
     public class FightTests
     {
         static CharacterBody Monster(string master, Vector3 at) => new MasterSummon
@@ -38,6 +38,28 @@ namespace PokeTrainer.Tests
             Assert.Contains("Pikachu fainted!", Game.Chat);
             Frames.Run(0.5f);
             Assert.Contains("FAINTED", Game.Screen);
+        }
+
+        [Fact]
+        public void FullGaugeBringsATagTeamPartnerAndOneKnockedOutInItRestsBeforeItIsBack()
+        {
+            var party = Game.With("Pikachu");
+            float recovery = Plugin.FaintRecovery.Value;
+            Plugin.FaintRecovery.Value = 3f;
+            try
+            {
+                party.combo = Plugin.FinisherHits.Value;
+                Game.Press(Plugin.FinisherKey.Value);
+                Assert.Contains("TAG TEAM!", Game.Chat);
+                var member = party.members[1];
+                party.tagMaster.GetBody().healthComponent.Suicide();
+                Frames.Run(1f);
+                Assert.True(member.fainted);
+                Assert.DoesNotContain("is back on its feet!", Game.Chat);
+                Frames.Run(2.5f);
+                Assert.Contains(member.DisplayName + " is back on its feet!", Game.Chat);
+            }
+            finally { Plugin.FaintRecovery.Value = recovery; }
         }
 
         [Fact]

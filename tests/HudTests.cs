@@ -85,6 +85,12 @@ namespace PokeTrainer.Tests
                 Game.Press(KeyCode.F10, KeyCode.LeftControl);
                 Frames.Run(2f);
                 Assert.DoesNotContain("SAFARI ZONE", Game.Screen);
+
+                Game.Press(KeyCode.F10, KeyCode.LeftControl);   // one left by the teleporter lets the run's clock go
+                Assert.True(Run.instance.isRunStopwatchPaused);
+                GameFlow.NextStage();
+                Frames.Run(0.2f);
+                Assert.False(Run.instance.isRunStopwatchPaused);
             }
             finally { Plugin.DebugKeys.Value = false; }
         }

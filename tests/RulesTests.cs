@@ -96,6 +96,12 @@ namespace PokeTrainer.Tests
             Assert.Equal("Metapod", m.dex);
             Assert.Contains("evolved into Metapod!", Game.Chat);
             Assert.True(party.activeMaster && party.Active == m);
+
+            var bench = party.members.First(x => x != m);   // at the cap it gets no XP, but the bench still shares the kill
+            bench.shareExp = 0f;
+            m.level = CaptureFx.LevelCap();
+            Hit(Game.Wild("Metapod"), party.activeMaster.GetBody());
+            Assert.Equal(Plugin.ExpShare.Value, bench.shareExp, 3);
         }
 
         [Fact]
@@ -139,6 +145,12 @@ namespace PokeTrainer.Tests
             Assert.True(party.members[1].fainted);
             Assert.Equal(1000u, me.master.money);   // the fee is handed back
             Assert.Contains("still resting", Game.Chat);
+
+            var other = new MasterSummon { masterPrefab = MasterCatalog.FindMasterPrefab("CommandoMaster"), position = me.footPosition + Vector3.right * 2f, teamIndexOverride = TeamIndex.Player }.Perform();
+            other.money = 1000;
+            other.GetBody().GetComponent<Interactor>().AttemptInteraction(center.gameObject);
+            Assert.Equal(1000u, other.money);   // no treatment, no fee
+            Assert.Contains("we only treat Pokemon here", Game.Chat);
         }
 
         [Fact]
@@ -194,6 +206,8 @@ namespace PokeTrainer.Tests
             Assert.True(Weaken.IsWeak(wild));
             float hp = wild.healthComponent.health;
             Hit(wild, partner);
+            Assert.Equal(hp, wild.healthComponent.health);
+            Hit(wild, Game.Me);   // nor from the trainer
             Assert.Equal(hp, wild.healthComponent.health);
 
             Frames.Run(Plugin.CatchWindow.Value + 0.5f);

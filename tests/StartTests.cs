@@ -31,6 +31,15 @@ namespace PokeTrainer.Tests
         }
 
         [Fact]
+        public void SoundThatCannotStartStaysOffAndSaysSoOnce()
+        {
+            Game.Boot();
+            Assert.False(Snd.Ready);   // no audio device here
+            Assert.False(Snd.Ready);
+            Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("sound could not start"));
+        }
+
+        [Fact]
         public void ContinueJourneyInTheLobbyBringsTheStoredPokemon()
         {
             Game.Boot();

@@ -399,7 +399,7 @@ namespace PokeTrainer
             if (tm)
             {
                 var b = tm.GetBody();
-                if (b && b.healthComponent) { m.hp = b.healthComponent.alive ? b.healthComponent.combinedHealthFraction : 0f; if (!b.healthComponent.alive) m.fainted = true; }
+                if (b && b.healthComponent) { m.hp = b.healthComponent.alive ? b.healthComponent.combinedHealthFraction : 0f; if (!b.healthComponent.alive) { m.fainted = true; m.faintedAt = Time.time; } }
                 if (b) MoveFxMsg.PlaySpecial("__recall", "", b);
                 Plugin.Say(Plugin.Trainer(trainer, m.DisplayName + ", great work! Come back!"));
                 if (b) NetworkServer.Destroy(b.gameObject);
@@ -853,8 +853,8 @@ namespace PokeTrainer
         {
             PartyMember m = Active;
             if (m == null) return;
-            if (m.level >= CaptureFx.LevelCap()) xpIn = 0f;   // no XP at the level cap
-            m.bankXp += xpIn;
+            float gain = m.level >= CaptureFx.LevelCap() ? 0f : xpIn;   // no XP at the level cap
+            m.bankXp += gain;
             int gained = Mathf.FloorToInt(m.bankXp);
             m.bankXp -= gained;
             m.kills += gained;

@@ -411,7 +411,7 @@ namespace PokeTrainer
             if (font)
             {
                 tm.font = font;
-                if (!textMat) { textMat = new Material(font.material); textMat.SetFloat("unity_GUIZTestMode", 4f); textMat.renderQueue = 3000; }
+                if (!textMat) { textMat = new Material(font.material); textMat.SetFloat("unity_GUIZTestMode", 8f); textMat.renderQueue = 3000; }
                 g.GetComponent<MeshRenderer>().sharedMaterial = textMat;
             }
             tm.anchor = TextAnchor.MiddleCenter;

@@ -349,7 +349,7 @@ namespace PokeTrainer
             MoveFx.Burst(at, c, hot, 80, 22f, 1.1f, 1.4f, "glow", 0.3f);
             MoveFx.Burst(at, Color.white, hot, 30, 12f, 0.7f, 1f, "star");
             MoveFx.Shake(at, 6f, 1.3f, 150f);
-            RoR2.Util.PlaySound("Play_item_use_BFG_explode", user.gameObject);
+            if (user) RoR2.Util.PlaySound("Play_item_use_BFG_explode", user.gameObject);
             t = 0f;
             while (t < 0.25f)
             {

@@ -124,6 +124,7 @@ namespace PokeTrainer
             Run.onRunStartGlobal += _ => { SafariStage = UnityEngine.Random.Range(2, 5);used = false; active = false; Clear(); };
             Stage.onServerStageBegin += _ =>
             {
+                if (stopwatchPaused && Run.instance) { Run.instance.SetForcePauseRunStopwatch(false); }
                 active = false; Clear();
                 gate = null;
                 if (!Run.instance || used || !Interactables.AnyTrainerInRun() ||

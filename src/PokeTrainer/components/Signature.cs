@@ -147,7 +147,7 @@ namespace PokeTrainer
             for (int i = 0; i < 8 && user && target && target.healthComponent && target.healthComponent.alive; i++)
             {
                 yield return new WaitForSeconds(1f);
-                if (!user || !target) yield break;
+                if (!user || !target || !target.healthComponent.alive) yield break;
                 // 4% of the host's max HP a tick, capped at a few hits of our damage.
                 float amt = Mathf.Min(target.healthComponent.fullCombinedHealth * 0.04f, user.damage * 3f);
                 target.healthComponent.TakeDamage(new DamageInfo

@@ -44,6 +44,7 @@ namespace PokeTrainer
                 catch (Exception e)
                 {
                     failed = true;
+                    Shutdown();
                     Plugin.Log.LogWarning("PokeTrainer sound could not start: " + e.Message);
                     return false;
                 }

@@ -31,8 +31,8 @@ namespace PokeTrainer
         {
             Stage.onServerStageBegin += s =>
             {
-                if (!Interactables.AnyTrainerInRun() || (s.sceneDef && s.sceneDef.sceneType != SceneType.Stage)) return;
                 if (loop != null) Plugin.Instance.StopCoroutine(loop);
+                if (!Interactables.AnyTrainerInRun() || (s.sceneDef && s.sceneDef.sceneType != SceneType.Stage)) return;
                 loop = Plugin.Instance.StartCoroutine(Loop());
             };
         }

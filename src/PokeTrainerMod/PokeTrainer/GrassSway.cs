@@ -44,6 +44,11 @@ namespace PokeTrainer
             }
         }
 
+        private void OnDestroy()
+        {
+            foreach (var mesh in meshes) Destroy(mesh);
+        }
+
         private void Update()
         {
             if (Time.time < nextUpdate || meshes.Count == 0) return;
@@ -59,7 +64,7 @@ namespace PokeTrainer
 
             // The update interval tightens when the camera is close.
             nextUpdate = Time.time + (dist > 35f ? 0.066f : 0.033f);
-            rustle = Mathf.MoveTowards(rustle, 0f, 0.0297f);
+            rustle = Mathf.MoveTowards(rustle, 0f, 0.9f * (nextUpdate - Time.time));
 
             pushers.Clear();
             foreach (var body in CharacterBody.readOnlyInstancesList)

@@ -131,7 +131,7 @@ namespace PokeTrainer {
                     Trainer t = For(Mathf.Max(0, msc.currentSkinIndex));
                     var w = msc.GetComponent<Wearer>();
                     if (w && w.key == t.model) continue;                  // already what's named
-                    if (w) DestroyImmediate(w);
+                    if (w) { DestroyImmediate(w); continue; }   // the new model next scan, once the old one is gone
                     if (t.model != null) {
                         GameObject pf = Prefab(t.model);
                         if (pf) msc.gameObject.AddComponent<Wearer>().Build(pf, t);
