@@ -152,8 +152,8 @@ namespace PokeTrainer
             var queue = new List<string>();
             foreach (var s in Station) if (s != start && File.Exists(Path.Combine(root, s + ".ogg"))) queue.Add(s);
             for (var i = queue.Count - 1; i > 0; i--) { var j = Random.Range(0, i + 1); (queue[i], queue[j]) = (queue[j], queue[i]); }
-            if (start.StartsWith("battle_") || File.Exists(Path.Combine(root, start + ".ogg"))) queue.Insert(0, start);
             var special = start.StartsWith("battle_");
+            if (special || File.Exists(Path.Combine(root, start + ".ogg"))) queue.Insert(0, start);
             if (queue.Count == 0) yield break;   // no station on disk
             for (var i = 0; Run.instance; i++)
             {
