@@ -211,7 +211,7 @@ namespace PokeTrainer
             if (!File.Exists(file)) return;
             playing = name;
             var t = Snd.Ready ? Track.Open(file, loop) : null;
-            if (t == null || !Snd.Ready) return;
+            if (t == null) return;
             if (old != null) old.stop = true;
             old = cur;
             cur = t;
