@@ -72,6 +72,7 @@ namespace PokeTrainer.Tests
                 position = me.footPosition + Vector3.forward * 20f,
                 teamIndexOverride = TeamIndex.Monster
             }.Perform().GetBody();
+            Frames.Run(0.1f);   // it stands on the ground before the trainer aims at it
             AimAt(me, enemy);
             Game.Press(KeyCode.Mouse0);
             Frames.Run(0.3f);
