@@ -273,12 +273,12 @@ namespace PokeTrainer
                 if (w && w.trainer)
                 {
                     inside.Add(w.trainer); w.Recall();
-                    // whisk effect (#35)
+                    // whisk effect
                     CharacterBody wb = w.trainer.GetBody();
                     if (wb) { MoveFxMsg.PlaySpecial("__safari", shown.ToString(), wb); }
                 }
             }
-            // PA announcement (#11)
+            // PA announcement
             Plugin.Say("<color=#9be37a><size=120%>PA: Ding-dong! Welcome to the SAFARI ZONE!</size></color>");
             Plugin.Say("<color=#9be37a>PA: For the next " + shown + " seconds this whole area is the "
                 + "Safari Zone! Here are your SAFARI BALLS - use as many as you like. Throw BAIT [1] "
@@ -296,14 +296,14 @@ namespace PokeTrainer
                 {
                     warned = true;
                     Plugin.Say("<color=#9be37a>PA: Ding-dong! 10 seconds left in the Safari Zone!</color>");
-                    // countdown flash for every trainer inside (#35)
+                    // countdown flash for every trainer inside
                     foreach (CharacterMaster w in inside)
                     {
                         CharacterBody wb = w ? w.GetBody() : null;
                         if (wb) { MoveFxMsg.PlaySpecial("__safari", "warn", wb); }
                     }
                 }
-                // keep every trainer inside invincible (#16)
+                // keep every trainer inside invincible
                 foreach (CharacterMaster c in inside.ToList())
                 {
                     CharacterBody cb = c ? c.GetBody() : null;
@@ -453,7 +453,7 @@ namespace PokeTrainer
             }
             if (UnityEngine.Random.value >= chance) { yield break; }
             Plugin.Say("<color=#aaaaaa>Wild " + target.GetDisplayName() + " ran away!</color>");
-            // vanish effect (#35) before the Pokemon goes
+            // vanish effect before the Pokemon goes
             MoveFxMsg.PlaySpecial("__vanish", "", target);
             yield return new WaitForSeconds(0.6f);
             CharacterMaster master = target ? target.master : null;
@@ -530,7 +530,7 @@ namespace PokeTrainer
                 Plugin.Say(Plugin.Trainer(trainer.master, "Threw some BAIT! Wild " + name + " is eating!"));
             }
             mood[best] = m;
-            // held bait/rock graphic (#35)
+            // held bait/rock graphic
             MoveFxMsg.PlaySpecial("__safarithrow", rock ? "rock" : "bait", best);
             if (!rock || rocks[best] < 2) { MaybeFlee(best, 1.2f); }
         }
@@ -591,7 +591,7 @@ namespace PokeTrainer
                     }
                 }
                 if (announce)
-                {   // end banners (#11)
+                {   // end banners
                     Plugin.Say("<color=#9be37a><size=115%>PA: Ding-dong! Time's up!</size></color>");
                     Plugin.Say("<color=#9be37a>PA: Your Safari game is over. Thank you for visiting the "
                         + "SAFARI ZONE! Please come again!</color>");
@@ -653,7 +653,7 @@ namespace PokeTrainer
             {
                 b.healthComponent.health = Mathf.Max(1f, b.healthComponent.fullHealth * a.hp);
             }
-            // return effect (#35)
+            // return effect
             if (b) { MoveFxMsg.PlaySpecial("__safariback", "", b); }
         }
     }
