@@ -20,7 +20,7 @@ namespace PokeTrainer
             var target = Net.Find<CharacterBody>(msg.target);
             if (target)
             {
-                InBall[target] = Time.time + 0.45f + 0.2f + 0.8f + 0.55f + msg.shakes * 1.0f + 1.1f + 0.3f;
+                InBall[target] = Time.time + Capture.FlyTime + 0.2f + Capture.AbsorbTime + Capture.DropTime + msg.shakes * Capture.ShakeTime + Capture.ResultTime + 0.3f;
             }
             Plugin.Instance.StartCoroutine(Run(msg));
         }
@@ -46,9 +46,9 @@ namespace PokeTrainer
             Color ballCol = Assets.BallColor(msg.ballType);
 
             float nextSpark = 0f;
-            for (float t = 0f; t < 0.45f; t += Time.deltaTime)
+            for (float t = 0f; t < Capture.FlyTime; t += Time.deltaTime)
             {
-                float k = t / 0.45f;
+                float k = t / Capture.FlyTime;
                 ball.transform.position = Vector3.Lerp(start, hitPoint, k) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 2.5f;
                 ball.transform.Rotate(900f * Time.deltaTime, 0f, 0f);
                 if (t > nextSpark)
@@ -86,9 +86,9 @@ namespace PokeTrainer
             Vector3 basePos = modelT ? modelT.position : hitPoint;
 
             float nextMote = 0f;
-            for (float t = 0f; t < 0.8f; t += Time.deltaTime)
+            for (float t = 0f; t < Capture.AbsorbTime; t += Time.deltaTime)
             {
-                float k = t / 0.8f;
+                float k = t / Capture.AbsorbTime;
                 if (vis) vis.SetGlow(Mathf.Clamp01(k * 2.5f), Red);
                 if (modelT)
                 {
@@ -121,9 +121,9 @@ namespace PokeTrainer
 
             // Drops to the ground with a small bounce.
             Vector3 rest = msg.ground + Vector3.up * 0.4f;
-            for (float t = 0f; t < 0.55f; t += Time.deltaTime)
+            for (float t = 0f; t < Capture.DropTime; t += Time.deltaTime)
             {
-                float k = t / 0.55f;
+                float k = t / Capture.DropTime;
                 float y = k < 0.65f
                     ? Mathf.Lerp(hover.y, rest.y, (k / 0.65f) * (k / 0.65f))
                     : rest.y + Mathf.Sin((k - 0.65f) / 0.35f * Mathf.PI) * 0.45f;
@@ -137,9 +137,9 @@ namespace PokeTrainer
             for (int i = 0; i < msg.shakes; i++)
             {
                 Util.PlaySound("Play_UI_item_land_tier2", ball);
-                for (float t = 0f; t < 1f; t += Time.deltaTime)
+                for (float t = 0f; t < Capture.ShakeTime; t += Time.deltaTime)
                 {
-                    float k = t / 1f;
+                    float k = t / Capture.ShakeTime;
                     float rot = k < 0.45f ? Mathf.Sin(k / 0.45f * Mathf.PI * 2f) * 32f * (1f - k) : 0f;
                     ball.transform.rotation = Quaternion.Euler(0f, 0f, rot);
                     ball.transform.position = rest + Vector3.right * Mathf.Sin(rot * Mathf.Deg2Rad) * 0.08f;
@@ -160,7 +160,7 @@ namespace PokeTrainer
                 }
                 MoveFx.Burst(rest, new Color(1f, 0.95f, 0.5f), Color.white, 18, 4f, 0.35f, 0.8f, "star");
                 MoveFx.Flash(rest, new Color(1f, 0.95f, 0.6f), 8f, 10f, 0.6f);
-                for (float t = 0f; t < 1.1f; t += Time.deltaTime)
+                for (float t = 0f; t < Capture.ResultTime; t += Time.deltaTime)
                 {
                     ball.transform.localScale *= 1f + Mathf.Sin(t * 24f) * 0.004f;
                     yield return null;
@@ -179,9 +179,9 @@ namespace PokeTrainer
                                    "Aww! It appeared to be caught!",
                                    "Aargh! Almost had it!" }[Mathf.Clamp(msg.shakes, 0, 2)], new Color(1f, 0.55f, 0.5f), 2.2f);
                 // The freed monster pops back to full size while its glow fades.
-                for (float t = 0f; t < 1.1f; t += Time.deltaTime)
+                for (float t = 0f; t < Capture.ResultTime; t += Time.deltaTime)
                 {
-                    float k = t / 1.1f;
+                    float k = t / Capture.ResultTime;
                     if (vis) vis.SetGlow(1f - k, Red);
                     if (modelT) modelT.localScale = baseScale * Mathf.Lerp(0.3f, 1f, Mathf.Min(1f, k * 3f));
                     yield return null;

@@ -41,7 +41,7 @@ namespace PokeTrainer
             {
                 int slots = Journey.Pc.Count + 1;
                 Journey.Chosen = (Journey.Chosen + 1 + (Pad.Down(Pad.B.RT) ? 1 : slots - 1)) % slots - 1;
-                if (Journey.Chosen >= 0) box = Journey.Chosen / 30;
+                if (Journey.Chosen >= 0) box = Journey.Chosen / Journey.BoxSize;
                 PcUi.PlaySfx(Journey.Chosen >= 0 ? "pc_select" : "pc_ball", 0.6f);
             }
         }
@@ -132,7 +132,7 @@ namespace PokeTrainer
             k = Mathf.Min(Screen.width * 0.25f / 168f, Screen.height * 0.80f / height);
             o = new Vector2(Screen.width * 0.565f - 168f * k * 0.5f, Mathf.Max(Screen.height * 0.07f, Screen.height * 0.84f - height * k));
             var list = Journey.Pc;
-            int pagesN = Mathf.Max(1, (list.Count + 30 - 1) / 30);
+            int pagesN = Mathf.Max(1, (list.Count + Journey.BoxSize - 1) / Journey.BoxSize);
             box = Mathf.Clamp(box, 0, pagesN - 1);
             Fill(R(0, 0, 168, height), new Color(0.060f, 0.080f, 0.140f, 0.92f));
             Fill(R(0, 0, 168, 1), new Color(0.45f, 0.75f, 1f)); Fill(R(0, height - 1, 168, 1), new Color(0.45f, 0.75f, 1f));
@@ -153,7 +153,7 @@ namespace PokeTrainer
             if (GUI.Button(btn, "", GUIStyle.none))
             {
                 if (list.Count == 0) PcUi.PlaySfx("pc_failure", 0.4f);   // locked: nothing stored yet
-                else if (!cont) { Journey.Chosen = Mathf.Clamp(box * 30, 0, list.Count - 1); PcUi.PlaySfx("pc_select", 0.6f); }
+                else if (!cont) { Journey.Chosen = Mathf.Clamp(box * Journey.BoxSize, 0, list.Count - 1); PcUi.PlaySfx("pc_select", 0.6f); }
             }
             if (!cont)
             {
@@ -164,7 +164,7 @@ namespace PokeTrainer
                 return;
             }
             // the PC box itself: a wallpaper as the sheet, 6x5 cells 24px apart, page arrows on either side of the label
-            int shown = Mathf.Min(30, list.Count - box * 30);
+            int shown = Mathf.Min(Journey.BoxSize, list.Count - box * Journey.BoxSize);
             float left = 4f, top = 40f;
             Img(PcUi.T("pcwall_" + (box % 16).ToString("00")) ?? PcUi.T("pcwall_00"), left, top);   // box wallpaper
             Text("BOX " + (box + 1), left, top + 5f, 160, new Color(0.20f, 0.20f, 0.25f), 9, TextAnchor.UpperCenter);
@@ -180,7 +180,7 @@ namespace PokeTrainer
             var m = Event.current.mousePosition;
             for (int i = 0; i < shown; i++)
             {
-                int idx = box * 30 + i;
+                int idx = box * Journey.BoxSize + i;
                 float cx = left + 8f + (i % 6) * 24f, cy = top + 24f + (i / 6) * 24f;
                 var cell = R(cx, cy, 24, 24);
                 if (cell.Contains(m)) { hover = idx; Fill(cell, new Color(1, 1, 1, 0.12f)); var hl = new Color(1f, 1f, 1f, 0.55f + Mathf.Sin(Time.unscaledTime * 6f) * 0.15f); Fill(new Rect(cell.x, cell.y, cell.width, k), hl); Fill(new Rect(cell.x, cell.yMax - k, cell.width, k), hl); Fill(new Rect(cell.x, cell.y, k, cell.height), hl); Fill(new Rect(cell.xMax - k, cell.y, k, cell.height), hl); }

@@ -176,7 +176,7 @@ namespace PokeTrainer
                     if (user)
                     {
                         if (user == LocalUserManager.GetFirstLocalUser()?.cachedBody)
-                            Hud.Banner($"TAG TEAM! {type} jumps in for {15} seconds!",
+                            Hud.Banner($"TAG TEAM! {type} jumps in for {TrainerParty.TagSeconds} seconds!",
                                 MoveFx.C("#ffd24d"), 3f);
                         MoveFx.Ring(user.footPosition + Vector3.up * 0.1f,
                             MoveFx.C("#ffd24d"), 0.5f, 9f, 0.5f);

@@ -234,7 +234,7 @@ namespace PokeTrainer
         /// <summary>Enough boxes for what's stored, plus an empty one to put things in.</summary>
         int Boxes(int count)
         {
-            return Mathf.Max(Current == Mode.Journey ? 1 : 2, (count + 30 - 1) / 30 + (Current == Mode.Storage ? 1 : 0));
+            return Mathf.Max(Current == Mode.Journey ? 1 : 2, (count + Journey.BoxSize - 1) / Journey.BoxSize + (Current == Mode.Storage ? 1 : 0));
         }
 
         // ─── Input ────────────────────────────────────────────────────────────
@@ -309,7 +309,7 @@ namespace PokeTrainer
                         else slot += 6;
                         Play("pc_bag_cursor", 0.4f);
                     }
-                    int idx = box * 30 + slot;
+                    int idx = box * Journey.BoxSize + slot;
                     if (A) BoxPress(idx, box_);
                     if (B)
                     {
@@ -402,7 +402,7 @@ namespace PokeTrainer
                 if (heldArea == 0) { heldArea = -1; Play("pc_select"); return; }
                 // Box Pokemon held - put it here, swapping out whoever's here.
                 if (partySlot < party.Count) Send(PcMsg.Act.Swap, partySlot, heldIndex);
-                else if (party.Count < 6) Send(PcMsg.Act.Withdraw, 0, heldIndex);
+                else if (party.Count < TrainerParty.MaxSize) Send(PcMsg.Act.Withdraw, 0, heldIndex);
                 heldArea = -1;
                 Play("pc_select");
             }
@@ -515,7 +515,7 @@ namespace PokeTrainer
                 }
             }
             if (L || D || Lt || R) Play("pc_bag_cursor", 0.3f);
-            if (A) LiteClick(liteFocusParty, liteFocusParty ? liteCursor : box * 30 + liteCursor, party, list);
+            if (A) LiteClick(liteFocusParty, liteFocusParty ? liteCursor : box * Journey.BoxSize + liteCursor, party, list);
             if (releaseKey) LiteRelease(party, list);
         }
 
@@ -549,7 +549,7 @@ namespace PokeTrainer
             else
             {
                 if (occupied) Send(PcMsg.Act.Swap, idx, liteSel);
-                else if (party.Count < 6) Send(PcMsg.Act.Withdraw, 0, liteSel);
+                else if (party.Count < TrainerParty.MaxSize) Send(PcMsg.Act.Withdraw, 0, liteSel);
                 else { Play("pc_failure"); Say("Your party is full - pick a party POKEMON to swap with."); return; }
             }
             Play("pc_ball");
@@ -625,7 +625,7 @@ namespace PokeTrainer
 
             // ── Party column ──
             LText("PARTY", LR(16, 48, 200, 24), 14, new Color(1, 0.85f, 0.4f));
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < TrainerParty.MaxSize; i++)
             {
                 Rect row = LR(16, 76 + i * 52, 220, 46);
                 bool has = i < party.Count;
@@ -653,9 +653,9 @@ namespace PokeTrainer
             LText("BOX " + (box + 1) + " / " + boxes, LR(gx, 44, 6 * Cell, 28), 15, new Color(1, 0.85f, 0.4f), TextAnchor.MiddleCenter);
             if (click && prev.Contains(mouse)) { box = (box + boxes - 1) % boxes; Play("pc_bag_pocket"); ev.Use(); }
             if (click && next.Contains(mouse)) { box = (box + 1) % boxes; Play("pc_bag_pocket"); ev.Use(); }
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < Journey.BoxSize; i++)
             {
-                int idx = box * 30 + i;
+                int idx = box * Journey.BoxSize + i;
                 Rect cell = LR(gx + (i % 6) * Cell + 2, gy + (i / 6) * Cell + 2, 60, 60);
                 bool has = idx < list.Count;
                 bool hover = cell.Contains(mouse);
@@ -769,7 +769,7 @@ namespace PokeTrainer
 
             List<Entry> box_ = BoxList();
             int boxes = Boxes(box_.Count);
-            int idx = box * 30 + slot;
+            int idx = box * Journey.BoxSize + slot;
             List<Entry> party = Current == Mode.Storage ? PartyList() : new List<Entry>();
 
             // The menu frame.
@@ -806,9 +806,9 @@ namespace PokeTrainer
                 Text("▶", 226 + w, 5, 12, Color.white, TextAnchor.UpperLeft, 10);
             }
             // Boxes of 30 - six columns, five rows.
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < Journey.BoxSize; i++)
             {
-                int n = box * 30 + i;
+                int n = box * Journey.BoxSize + i;
                 if (n >= box_.Count) break;
                 if (heldArea == 1 && heldIndex == n) continue;
                 float x = 88 + (i % 6) * 24 + 12, y = 24 + (i / 6) * 24 + 14;
@@ -830,7 +830,7 @@ namespace PokeTrainer
             {
                 float top = 160f - partySlide * 156f;
                 Img(T("pcparty"), 0, top);
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < TrainerParty.MaxSize; i++)
                 {
                     if (i >= party.Count) continue;
                     if (heldArea == 0 && heldIndex == i) continue;

@@ -353,7 +353,7 @@ namespace PokeTrainer
             // Answering a swap prompt: number keys pick a slot, 0 declines.
             if (Hud.SwapAskActive)
             {
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < TrainerParty.MaxSize; i++)
                     if (Input.GetKeyDown(KeyCode.Alpha1 + i)) { Hud.AnswerSwap(body, i); return; }
                 if (Input.GetKeyDown(KeyCode.Alpha0) || Pad.Down(Pad.B.Down)) { Hud.AnswerSwap(body, -1); return; }
                 if (Pad.Down(Pad.B.Up)) { Hud.AnswerSwap(body, Hud.Selected); return; }
@@ -382,7 +382,7 @@ namespace PokeTrainer
             }
 
             // Key N (1-6) jumps straight to that party slot.
-            for (int n = 0; n < 6; n++)
+            for (int n = 0; n < TrainerParty.MaxSize; n++)
             {
                 if (!Input.GetKeyDown(KeyCode.Alpha1 + n)) continue;
                 if (altHeld || !QuickSwapKeys.Value)

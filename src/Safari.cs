@@ -339,7 +339,7 @@ namespace PokeTrainer
         }
 
         public static bool RollShiny()
-        { return UnityEngine.Random.value < 5f / Mathf.Max(1f, Plugin.ShinyOdds.Value); }
+        { return UnityEngine.Random.value < ShinyBoost / Mathf.Max(1f, Plugin.ShinyOdds.Value); }
 
         /// <summary>Register a Safari Pokemon: it stays calm and hangs around where
         /// it landed.</summary>

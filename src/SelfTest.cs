@@ -48,7 +48,7 @@ namespace PokeTrainer
             pass = fail = 0;
             made.Clear();
             Hud.Banner("SELF-TEST running... (about 90 seconds - stand still in an open spot)", new Color(0.6f, 0.9f, 1f), 3f);
-            Plugin.Log.LogInfo("[SELFTEST] ===== start  v0.7.0  stage=" + Run.instance.stageClearCount + " scene=" + (SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : "?"));
+            Plugin.Log.LogInfo("[SELFTEST] ===== start  v" + Plugin.VERSION + "  stage=" + Run.instance.stageClearCount + " scene=" + (SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : "?"));
 
             var me = LocalUserManager.GetFirstLocalUser()?.cachedBody;
             if (!me)

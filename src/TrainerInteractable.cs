@@ -171,7 +171,7 @@ namespace PokeTrainer
 				Plugin.Say($"<color=#aaaaaa>That's {(owner.trainer && owner.trainer.GetBody() ? owner.trainer.GetBody().GetUserName() : "another Trainer")}'s {member.DisplayName}.</color>");
 				return;
 			}
-			if (owner.members.Count >= 6)
+			if (owner.members.Count >= TrainerParty.MaxSize)
 			{
 				Plugin.Say(Plugin.Trainer(owner.trainer, $"My party's still full! I need to deposit a Pokemon at Bill's PC first."));
 				MoveFxMsg.PlaySpecial("__partyfull", member.DisplayName, body);
