@@ -76,9 +76,9 @@ namespace PokeTrainer
             bool boss = target.isChampion || target.isBoss ||
                         (entry != null && entry.legendary);
             // Rate factor: bosses and legendaries are hardest, elites harder than the rest.
-            float flyTime = boss ? 0.2f : target.isElite ? FlyTime : AbsorbTime;
+            float rate = boss ? 0.2f : target.isElite ? 0.45f : 0.8f;
             // Chance: the classic (3*maxHP - 2*HP)/(3*maxHP), then the ball's bonus.
-            float chance = (3f - 2f * hp) / 3f * flyTime * TrainerItems.BallBonus[ball]
+            float chance = (3f - 2f * hp) / 3f * rate * TrainerItems.BallBonus[ball]
                            * throwBonus * Plugin.CatchRateMultiplier.Value;
             if (boss && hp > 0.15f) chance = 0f; // champions/bosses only once near dead
             // A weakened one is easier to hold; an asleep one much more so, a confused or
