@@ -243,11 +243,11 @@ namespace PokeTrainer
             public volatile float volume;
             public volatile bool stop;
             public bool Done;
-            public WaveFormat WaveFormat => WaveFormat.CreateIeeeFloatWaveFormat(44100, 2);
+            public WaveFormat WaveFormat => WaveFormat.CreateIeeeFloatWaveFormat(Snd.Rate, 2);
 
             public static Track Open(string file, bool loop)
             {
-                try { var rr = new NVorbis.VorbisReader(file); return new Track { r = rr, ch = rr.Channels, step = rr.SampleRate / 44100d, loop = loop, tmp = new float[rr.Channels * 4096] }; }
+                try { var rr = new NVorbis.VorbisReader(file); return new Track { r = rr, ch = rr.Channels, step = rr.SampleRate / (double)Snd.Rate, loop = loop, tmp = new float[rr.Channels * 4096] }; }
                 catch (System.Exception e) { Plugin.Log.LogWarning("Music " + file + ": " + e.Message); return null; }
             }
 

@@ -106,7 +106,7 @@ namespace PokeTrainer
                     if (!pb) continue;
                     Vector3 d = pb.footPosition - patch.transform.position;
                     d.y = 0f;
-                    if (d.magnitude < 7f && Mathf.Abs(pb.footPosition.y - patch.transform.position.y) < 6f)
+                    if (d.magnitude < GrassPatch.Radius && Mathf.Abs(pb.footPosition.y - patch.transform.position.y) < 6f)
                     {
                         playerNearby = true;
                         break;
@@ -151,7 +151,7 @@ namespace PokeTrainer
         void PickGoal()
         {
             Vector3 center = patch ? patch.transform.position : transform.position;
-            Vector2 circle = UnityEngine.Random.insideUnitCircle * 7f * 0.85f;
+            Vector2 circle = UnityEngine.Random.insideUnitCircle * GrassPatch.Radius * 0.85f;
             goal = center + new Vector3(circle.x, 0f, circle.y);
             nextGoal = Time.time + 8f;
         }
