@@ -32,7 +32,7 @@ namespace PokeTrainer
             if (!b || !b.healthComponent || !b.healthComponent.alive) return false;
             if (b.teamComponent && b.teamComponent.teamIndex == TeamIndex.Player) return false;
             if (Capture.InProgress(b)) return false;
-            return Pokedex.TagOf(b.master) != null || (bool)b.GetComponent<PokemonVisual>();
+            return Pokedex.TagOf(b.master) != null || b.GetComponent<PokemonVisual>();
         }
 
         static bool IsEnemy(CharacterBody me, CharacterBody b)

@@ -260,7 +260,7 @@ namespace PokeTrainer
                 {
                     var cap = PcUi.T("item_pokeball");
 
-                    if ((bool)cap)
+                    if (cap)
                     {
                         GUI.DrawTexture(new Rect(r.x + 6f * a, r.y + 4f * a, 28f * a, 28f * a), cap);
                     }
@@ -269,7 +269,7 @@ namespace PokeTrainer
                 // Species icon, lower half of the texture
                 var icon = know ? PcUi.T("pcicon_" + dex.ToString("000")) : null;
 
-                if ((bool)icon)
+                if (icon)
                 {
                     GUI.DrawTextureWithTexCoords(new Rect(r.x + 38f * a, r.y - 4f * a, 40f * a, 40f * a), icon,
                         new Rect(0f, 0.5f, 1f, 0.5f));
@@ -293,7 +293,7 @@ namespace PokeTrainer
             // Front sprite, silhouette until seen
             var front = PcUi.T("pcfront_" + curDex.ToString("000"));
 
-            if ((bool)front)
+            if (front)
             {
                 var prev = GUI.color;
                 GUI.color = curSeen ? Color.white : new Color(0f, 0f, 0f, 0.85f);

@@ -54,7 +54,7 @@ namespace PokeTrainer
             if (Time.time < nextUpdate || meshes.Count == 0) return;
 
             var cam = Camera.main;
-            float dist = cam ? ((Vector3)cam.transform.position - transform.position).magnitude : 0f;
+            float dist = cam ? (cam.transform.position - transform.position).magnitude : 0f;
             // Past this range the motion is not visible, so the vertex pass is skipped.
             if (dist > 70f)
             {

@@ -217,8 +217,7 @@ namespace PokeTrainer
                 Text(Journey.Chosen >= 0 ? "Your starting partner. Switch to Fresh Start for Oak's starters." : "Click to start the run with it.", 42, info + 18f, 120, new Color(0.7f, 0.8f, 0.95f), 6);
             }
             else Text("Fresh Start: Professor Oak sends his three starters. Click a Pokémon to continue with it instead.", 8, info + 6f, 152, new Color(0.75f, 0.8f, 0.9f), 6);
-            int watch = hover;
-            if (watch != lastHover) { if (watch >= 0) PcUi.PlaySfx("pc_bag_cursor", 0.25f); lastHover = watch; }
+            if (hover != lastHover) { if (hover >= 0) PcUi.PlaySfx("pc_bag_cursor", 0.25f); lastHover = hover; }
             DrawCursor(m);
             string what = list.Count == 0 ? "" : (Pad.Using ? "RT / LT  choose" : "Click a Pokémon  ·  ◀ ▶ pages");
             Text(what + (list.Count > 0 ? "   (" + list.Count + " stored)" : ""), 0, height - 9f, 168, new Color(0.6f, 0.65f, 0.75f), 6, TextAnchor.UpperCenter);

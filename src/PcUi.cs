@@ -796,8 +796,7 @@ namespace PokeTrainer
             // The current box: its wallpaper and its name.
             Texture2D wall = T("pcwall_" + (box % 16).ToString("00")) ?? T("pcwall_00");   // 16 of the wallpapers, cycled
             Img(wall, 80, 0);
-            string boxName = (Current == Mode.Journey ? "BOX " + (box + 1) : "BOX " + (box + 1));
-            Text(boxName, 80, 5, 160, new Color(0.2f, 0.2f, 0.25f), TextAnchor.UpperCenter, 10);
+            Text("BOX " + (box + 1), 80, 5, 160, new Color(0.2f, 0.2f, 0.25f), TextAnchor.UpperCenter, 10);
             if (boxes > 1)
             {
                 // Box-change arrows, bobbing sideways.

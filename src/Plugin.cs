@@ -432,8 +432,7 @@ namespace PokeTrainer
         {
             if (!NetworkServer.active || !body || !body.master) return;
             if (!TrainerSurvivor.IsTrainer(body.master)) return;
-            var tp = TrainerParty.Get(body.master);
-            tp.OnTrainerBodyStart(body);
+            TrainerParty.Get(body.master).OnTrainerBodyStart(body);
             if (Run.instance && Run.instance.stageClearCount > 0)
             {
                 Voice.Say("ash.stagestart", 0.5f);

@@ -533,8 +533,7 @@ public static class GarterioArt
         try
         {
             Type t = Type.GetType("PokemonTrainer.Prefabs, PokemonTrainer");
-            object o = t?.GetField(shiny ? "spawnEffectShiny" : "spawnEffect", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(null);
-            return o as UnityEngine.GameObject;
+            return t?.GetField(shiny ? "spawnEffectShiny" : "spawnEffect", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(null) as UnityEngine.GameObject;
         }
         catch { return null; }
     }

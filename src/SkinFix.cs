@@ -102,7 +102,7 @@ namespace PokeTrainer
         static string PathOf(Transform t, Transform root)
         {
             var parts = new List<string>();
-            while (t && t != root) { parts.Add(((UnityEngine.Object)t).name); t = t.parent; }
+            while (t && t != root) { parts.Add(t.name); t = t.parent; }
             parts.Reverse();
             return string.Join("/", parts);
         }

@@ -80,7 +80,7 @@ namespace PokeTrainer
                 }
 
             var s = ScriptableObject.CreateInstance<SkinDef>();
-            s.name = ((UnityEngine.Object)old).name + "_PokeMaster";
+            s.name = old.name + "_PokeMaster";
             s.icon = old.icon; s.nameToken = old.nameToken;
             s.unlockableDef = old.unlockableDef; s.unlockableName = old.unlockableName;
             s.baseSkins = new SkinDef[0];
@@ -105,16 +105,15 @@ namespace PokeTrainer
             {
                 var path = new List<string>();
                 Transform w = t;
-                while (w && w != theirRoot) { path.Add(((UnityEngine.Object)w).name); w = w.parent; }
+                while (w && w != theirRoot) { path.Add(w.name); w = w.parent; }
                 path.Reverse();
                 copy = path.Count == 0 ? ours : ours.Find(string.Join("/", path));
             }
             if (!copy)
                 foreach (Transform c in ours.GetComponentsInChildren<Transform>(true))
-                    if (((UnityEngine.Object)c).name == ((UnityEngine.Object)t).name) { copy = c; break; }
+                    if (c.name == t.name) { copy = c; break; }
             if (!copy) return null;
-            T r = copy.GetComponent<T>();        // may be null by design
-            return r;
+            return copy.GetComponent<T>();        // may be null by design
         }
     }
 }

@@ -29,12 +29,12 @@ namespace PokeTrainer
         public static bool IsConfusedOrParalyzed(CharacterBody b) => Has(b, "confuse") || Has(b, "paralyze");
 
         static bool Has(CharacterBody b, string kind) =>
-            (bool)b && states.TryGetValue(b, out State s) && s.kind == kind && Time.time < s.until;
+            b && states.TryGetValue(b, out State s) && s.kind == kind && Time.time < s.until;
 
         static bool Afflicted(CharacterBody b) =>
-            (bool)b && states.TryGetValue(b, out State s) && Time.time < s.until;
+            b && states.TryGetValue(b, out State s) && Time.time < s.until;
 
-        static bool Alive(CharacterBody b) => (bool)b && b.healthComponent && b.healthComponent.alive;
+        static bool Alive(CharacterBody b) => b && b.healthComponent && b.healthComponent.alive;
 
         // Whether a status move of this shape would take: the target is alive, carries no
         // condition yet, and sleep and confusion need something that can be stunned or has an AI to stop.

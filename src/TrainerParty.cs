@@ -581,8 +581,7 @@ namespace PokeTrainer
                 float range = body.radius + rb.radius + 0.5f;
                 if (diff.sqrMagnitude > range * range) continue;
 
-                float sideSq = diff.sqrMagnitude;
-                if (sideSq < 0.01f) diff = body.transform.right;
+                if (diff.sqrMagnitude < 0.01f) diff = body.transform.right;
                 float u = (range - diff.magnitude) / range;   // deep overlap pushes harder
                 rb.characterMotor.rootMotion += diff.normalized * (2f + 6f * u) * Time.fixedDeltaTime;
             }

@@ -22,7 +22,7 @@ public static class TrainerSurvivor
 
     // True when the master spawns the Trainer body.
     public static bool IsTrainer(CharacterMaster m)
-        => (bool)m && (bool)BodyPrefab && m.bodyPrefab == BodyPrefab;
+        => m && BodyPrefab && m.bodyPrefab == BodyPrefab;
 
 
     // On death the model freezes, then shrinks away over half a second and is hidden. The local player gets a banner.
@@ -60,7 +60,7 @@ public static class TrainerSurvivor
         }
     }
 
-    public static bool IsTrainerBody(CharacterBody b) => (bool)b && (bool)BodyPrefab && b.bodyIndex == BodyCatalog.FindBodyIndex(BodyPrefab);
+    public static bool IsTrainerBody(CharacterBody b) => b && BodyPrefab && b.bodyIndex == BodyCatalog.FindBodyIndex(BodyPrefab);
 
     public static void Init()
     {
@@ -70,7 +70,7 @@ public static class TrainerSurvivor
         var srcBody = bodySrc;
         var srcDisp = dispSrc;
         System.Reflection.Assembly forgn = null;
-        if (Plugin.UseGarterioModel.Value && BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(GarterioGuid, out var garterio) && (bool)garterio.Instance)
+        if (Plugin.UseGarterioModel.Value && BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(GarterioGuid, out var garterio) && garterio.Instance)
         {
             forgn = garterio.Instance.GetType().Assembly;
             // His body and display templates are found by name; his own behaviours are stripped from the clones below.
@@ -144,7 +144,7 @@ public static class TrainerSurvivor
         On.EntityStates.GenericCharacterDeath.OnEnter += (orig, self) =>
         {
             orig(self);
-            try { if ((bool)self.characterBody && IsTrainerBody(self.characterBody)) { Plugin.Instance.StartCoroutine(Blackout(self.characterBody)); } } catch { /* cosmetic */ }
+            try { if (self.characterBody && IsTrainerBody(self.characterBody)) { Plugin.Instance.StartCoroutine(Blackout(self.characterBody)); } } catch { /* cosmetic */ }
         };
 
         var skills = BodyPrefab.GetComponent<SkillLocator>();

@@ -32,7 +32,7 @@ public static class TrainerVoice
         try
         {
             var defs = SkinCatalog.GetBodySkinDefs(body);
-            if (defs != null && idx >= 0 && idx < defs.Length && (bool)defs[idx])
+            if (defs != null && idx >= 0 && idx < defs.Length && defs[idx])
             {
                 return Language.GetString(defs[idx].nameToken) + " (" + defs[idx].name + ")";
             }

@@ -74,16 +74,16 @@ namespace PokeTrainer
         // whose active partner it is.
         public static CharacterMaster OwnerOf(CharacterBody b)
         {
-            if (!(bool)b || !(bool)b.master) return null;
+            if (!b || !b.master) return null;
             if (TrainerSurvivor.IsTrainer(b.master)) return b.master;
             foreach (TrainerParty p in TrainerParty.All)
-                if ((bool)p && p.activeMaster == b.master) return p.trainer;
+                if (p && p.activeMaster == b.master) return p.trainer;
             return null;
         }
 
         static void Send(string evt, bool priority, CharacterMaster who = null)
         {
-            var id = (bool)who ? who.netId : NetworkInstanceId.Invalid;
+            var id = who ? who.netId : NetworkInstanceId.Invalid;
             if (evt.StartsWith("ash."))
             { new VoiceMsg { speaker = "trainer", clip = evt.Substring(4), priority = priority, who = id }.Broadcast(); return; }
             if (!map.TryGetValue(evt, out string[] files)) return;
@@ -96,7 +96,7 @@ namespace PokeTrainer
         public static string TrainerKey()
         {
             var body = LocalUserManager.GetFirstLocalUser()?.cachedBody;
-            if (!(bool)body || !TrainerSurvivor.IsTrainerBody(body)) return "ash";
+            if (!body || !TrainerSurvivor.IsTrainerBody(body)) return "ash";
             return TrainerVoice.KeyFor(body);
         }
 
@@ -229,7 +229,7 @@ namespace PokeTrainer
         {
             if (who == NetworkInstanceId.Invalid) return true;
             var mine = LocalUserManager.GetFirstLocalUser()?.cachedMaster;
-            return (bool)mine && mine.netId == who;
+            return mine && mine.netId == who;
         }
 
         public void OnReceived()

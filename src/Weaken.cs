@@ -19,7 +19,7 @@ namespace PokeTrainer
         {
             On.RoR2.HealthComponent.TakeDamage += OnTakeDamage;
         }
-        public static bool IsWeak(CharacterBody b) => (bool)b && until.TryGetValue(b, out float end) && Time.time < end;
+        public static bool IsWeak(CharacterBody b) => b && until.TryGetValue(b, out float end) && Time.time < end;
 
         // Keep the player's side off this body for a while; a longer hold
         // already set is kept.
@@ -39,7 +39,7 @@ namespace PokeTrainer
             HandsOff(b) || Roamer.IsPeaceful(b) || HiddenLegend.IsRoaming(b);
         public static bool IsHeld(CharacterBody b)
         {
-            return (bool)b && ((held.TryGetValue(b, out float end) && Time.time < end)
+            return b && ((held.TryGetValue(b, out float end) && Time.time < end)
                                || Capture.InProgress(b));
         }
 
@@ -111,7 +111,7 @@ namespace PokeTrainer
         // anyone needing to land one.
         public static void Daze(CharacterBody b)
         {
-            if ((bool)b) Begin(b, null);
+            if (b) Begin(b, null);
         }
 
         static void Begin(CharacterBody victim, TrainerParty party)
@@ -141,7 +141,7 @@ namespace PokeTrainer
         }
 
         static bool Catchable(CharacterBody b) =>
-            (bool)b && (bool)b.master && (bool)b.teamComponent
+            b && b.master && b.teamComponent
             && b.teamComponent.teamIndex != TeamIndex.Player
             && Pokedex.TagOf(b.master) != null;
 
@@ -150,7 +150,7 @@ namespace PokeTrainer
         static TrainerParty PartyOfPartner(GameObject attacker)
         {
             var ac = attacker.GetComponent<CharacterBody>();
-            var master = (bool)ac ? ac.master : null;
+            var master = ac ? ac.master : null;
             if (!master) return null;
             foreach (TrainerParty p in TrainerParty.All)
             {

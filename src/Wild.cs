@@ -29,7 +29,7 @@ namespace PokeTrainer
         static bool IsBossDirector(CombatDirector cd)
         {
             var tele = TeleporterInteraction.instance;   // .instance, not FindObjectOfType: per-call cost
-            return (bool)cd && (bool)tele && tele.bossDirector == cd;
+            return cd && tele && tele.bossDirector == cd;
         }
 
         // Raise the cap with the run's difficulty instead of keeping it flat,
