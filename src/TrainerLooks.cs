@@ -26,10 +26,10 @@ namespace PokeTrainer {
             public string name;
             public string model;          // per-trainer mesh; null keeps the body's own model
             public string voice;          // which trainer voicelines play
-            public P style;               // which pose idles their arms
+            public Style style;               // which pose idles their arms
         }
 
-        public enum P {
+        public enum Style {
             Red = 0,
             Blue = 1,
             Misty = 2,
@@ -40,23 +40,23 @@ namespace PokeTrainer {
 
         // The roster, in skin order.
         public static readonly Trainer[] Roster = {
-            new Trainer { name = "Red",      model = "red",      voice = "red",      style = P.Red },
-            new Trainer { name = "Blue",     model = "blue",     voice = "blue",     style = P.Blue },
-            new Trainer { name = "Misty",    model = "misty",    voice = "misty",    style = P.Misty },
-            new Trainer { name = "Green",    model = "green",    voice = "leaf",     style = P.Green },
-            new Trainer { name = "Brock",    model = "brock",    voice = "brock",    style = P.Brock },
-            new Trainer { name = "Giovanni", model = "giovanni", voice = "giovanni", style = P.Giovanni },
+            new Trainer { name = "Red",      model = "red",      voice = "red",      style = Style.Red },
+            new Trainer { name = "Blue",     model = "blue",     voice = "blue",     style = Style.Blue },
+            new Trainer { name = "Misty",    model = "misty",    voice = "misty",    style = Style.Misty },
+            new Trainer { name = "Green",    model = "green",    voice = "leaf",     style = Style.Green },
+            new Trainer { name = "Brock",    model = "brock",    voice = "brock",    style = Style.Brock },
+            new Trainer { name = "Giovanni", model = "giovanni", voice = "giovanni", style = Style.Giovanni },
         };
 
         // The classic look, kept behind LetsGoTrainers=off: no models and no names,
         // only voices and poses.
         public static readonly Trainer[] Classic = {
-            new Trainer { voice = "ash",  style = P.Red },
-            new Trainer { voice = "red",  style = P.Red },
-            new Trainer { voice = "misty", style = P.Misty },
-            new Trainer { voice = "may",  style = P.Green },
-            new Trainer { voice = "dawn", style = P.Green },
-            new Trainer { voice = "giovanni", style = P.Giovanni },
+            new Trainer { voice = "ash",  style = Style.Red },
+            new Trainer { voice = "red",  style = Style.Red },
+            new Trainer { voice = "misty", style = Style.Misty },
+            new Trainer { voice = "may",  style = Style.Green },
+            new Trainer { voice = "dawn", style = Style.Green },
+            new Trainer { voice = "giovanni", style = Style.Giovanni },
         };
 
         // Let's Go trainers (LetsGoTrainers) pick Roster, otherwise Classic; skin k
@@ -146,7 +146,7 @@ namespace PokeTrainer {
         public class Wearer : MonoBehaviour {
             public string key;
             Trainer who;
-            GameObject gio;
+            GameObject look;
             Renderer[] hidden = new Renderer[0];
             bool[] hiddenWas = new bool[0];
             // Paired bones: ours (g) follow the body's (d) with a rest offset.
@@ -172,14 +172,14 @@ namespace PokeTrainer {
                         .Where(r => !(r is ParticleSystemRenderer)).ToArray();
                     hiddenWas = hidden.Select(r => r.forceRenderingOff).ToArray();
 
-                    gio = Instantiate(pf, transform, false);   // our model, local 0 under the root
-                    gio.name = $"Look_{t.model}";
+                    look = Instantiate(pf, transform, false);   // our model, local 0 under the root
+                    look.name = $"Look_{t.model}";
                     // Nothing on our model may take part in hits or add to the body's hurtboxes.
-                    foreach (var col in gio.GetComponentsInChildren<Collider>(true)) Destroy(col);
-                    foreach (var an in gio.GetComponentsInChildren<Animator>(true)) an.enabled = false;
-                    Assets.FixMaterials(gio);
+                    foreach (var col in look.GetComponentsInChildren<Collider>(true)) Destroy(col);
+                    foreach (var an in look.GetComponentsInChildren<Animator>(true)) an.enabled = false;
+                    Assets.FixMaterials(look);
 
-                    var gs = gio.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+                    var gs = look.GetComponentsInChildren<SkinnedMeshRenderer>(true);
                     foreach (var s in gs) s.updateWhenOffscreen = true;
                     var dBind = BindWorld(new[] { drive });
                     var gBind = BindWorld(gs);
@@ -190,25 +190,25 @@ namespace PokeTrainer {
                     // Height: Head-to-Hips distance, model to host, ratio applied.
                     float hD = dH && dHd ? Vector3.Distance(Pos(dBind[dH]), Pos(dBind[dHd])) : 0f;
                     float hG = gH && gHd ? Vector3.Distance(Pos(gBind[gH]), Pos(gBind[gHd])) : 0f;
-                    if (hD > .001f && hG > .001f) gio.transform.localScale *= hD / hG;
+                    if (hD > .001f && hG > .001f) look.transform.localScale *= hD / hG;
                     else {   // fallback: bounding-box heights
                         float hBody = drive.bounds.size.y, hMdl = Bounds(gs).size.y;
-                        if (hBody > .01f && hMdl > .01f) gio.transform.localScale *= hBody / hMdl;
+                        if (hBody > .01f && hMdl > .01f) look.transform.localScale *= hBody / hMdl;
                     }
                     // Orientation: rotate the model so its Hips-to-Head and sagittal axes
                     // match the host's, whatever its art space.
                     gBind = BindWorld(gs);
                     Quaternion turn = Frame(dBind, D("Hips"), D("Head"), D("LThigh"), D("RThigh"))
                                     * Quaternion.Inverse(Frame(gBind, G("Hips"), G("Head"), G("LThigh"), G("RThigh")));
-                    gio.transform.rotation = turn * gio.transform.rotation;
+                    look.transform.rotation = turn * look.transform.rotation;
                     // Position: line our Hips up with the host's; without Hips, center
                     // the bounds and put the feet on the host's.
                     gBind = BindWorld(gs);
-                    if (dH && gH) gio.transform.position += Pos(dBind[dH]) - Pos(gBind[gH]);
+                    if (dH && gH) look.transform.position += Pos(dBind[dH]) - Pos(gBind[gH]);
                     else {
                         Bounds mb = drive.bounds, k = Bounds(gs);
                         Vector3 c = mb.center, kc = k.center;
-                        gio.transform.position += new Vector3(c.x - kc.x, mb.min.y - k.min.y, c.z - kc.z);
+                        look.transform.position += new Vector3(c.x - kc.x, mb.min.y - k.min.y, c.z - kc.z);
                     }
                     gBind = BindWorld(gs);
                     // Copy the body's world pose onto our corresponding bone,
@@ -271,32 +271,32 @@ namespace PokeTrainer {
             // Each trainer idles their own way: Blue and Brock fold their arms, Misty
             // puts her hands on her hips, Giovanni stands at ease. Red and Green don't.
             Pose Idle => who?.style switch {
-                P.Blue or P.Brock => CrossArms,
-                P.Misty           => HandsOnHips,
-                P.Giovanni        => BehindBack,
+                Style.Blue or Style.Brock => CrossArms,
+                Style.Misty           => HandsOnHips,
+                Style.Giovanni        => BehindBack,
                 _                 => null };
 
             // Event map: the pose each trainer strikes for a moment.
             Pose ForMoment(string evt) {
-                P who2 = who == null ? P.Red : who.style;
+                Style style = who == null ? Style.Red : who.style;
                 switch (evt) {
                     case "sendout": case "command": case "throw":
-                        return who2 == P.Giovanni ? Dismiss : Point;
+                        return style == Style.Giovanni ? Dismiss : Point;
                     case "catch":
-                        return who2 == P.Misty || who2 == P.Green ? Cheer
-                             : who2 == P.Giovanni ? Dismiss
-                             : who2 == P.Blue ? Point : FistPump;
+                        return style == Style.Misty || style == Style.Green ? Cheer
+                             : style == Style.Giovanni ? Dismiss
+                             : style == Style.Blue ? Point : FistPump;
                     case "faint": case "breakfree":
-                        return who2 == P.Giovanni ? Dismiss : who2 == P.Blue ? Shrug : Slump;
+                        return style == Style.Giovanni ? Dismiss : style == Style.Blue ? Shrug : Slump;
                     case "levelup": case "evolve":
-                        return who2 == P.Giovanni ? BehindBack : who2 == P.Green ? Wave
-                             : who2 == P.Red ? CapTug : FistPump;
+                        return style == Style.Giovanni ? BehindBack : style == Style.Green ? Wave
+                             : style == Style.Red ? CapTug : FistPump;
                     case "cheer": case "teleporter":
-                        return who2 == P.Misty || who2 == P.Green ? Cheer
-                             : who2 == P.Giovanni ? BehindBack : who2 == P.Red ? CapTug : FistPump;
+                        return style == Style.Misty || style == Style.Green ? Cheer
+                             : style == Style.Giovanni ? BehindBack : style == Style.Red ? CapTug : FistPump;
                     case "legendary": case "stagestart": case "wild": case "runstart": case "runstart_pikachu":
-                        return who2 == P.Giovanni ? BehindBack : who2 == P.Green ? Wave
-                             : who2 == P.Red ? CapTug : Point;
+                        return style == Style.Giovanni ? BehindBack : style == Style.Green ? Wave
+                             : style == Style.Red ? CapTug : Point;
                     default: return null;
                 }
             }
@@ -324,7 +324,7 @@ namespace PokeTrainer {
             float rSide = 1f;
 
             void LateUpdate() {
-                if (!gio) return;
+                if (!look) return;
                 foreach (var r in hidden) if (r) r.forceRenderingOff = true;
 
                 // Pose: each bone world rotation = body's bone rotation carried
@@ -394,7 +394,7 @@ namespace PokeTrainer {
                 for (int i = 0; i < hidden.Length; i++)
                     if (hidden[i]) hidden[i].forceRenderingOff =
                         i < hiddenWas.Length && hiddenWas[i];
-                if (gio) Destroy(gio);
+                if (look) Destroy(look);
             }
 
             static int Depth(Transform t) { int d = 0; while (t.parent) { d++; t = t.parent; } return d; }

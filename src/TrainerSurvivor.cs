@@ -65,27 +65,27 @@ public static class TrainerSurvivor
     public static void Init()
     {
         // The body and display come from Garterio's Pokemon Trainer mod when it is installed and enabled; otherwise the stock Commando is cloned.
-        var bodySrc = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
-        var dispSrc = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoDisplay.prefab").WaitForCompletion();
-        var srcBody = bodySrc;
-        var srcDisp = dispSrc;
-        System.Reflection.Assembly forgn = null;
+        var commandoBody = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
+        var commandoDisplay = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoDisplay.prefab").WaitForCompletion();
+        var srcBody = commandoBody;
+        var srcDisp = commandoDisplay;
+        System.Reflection.Assembly foreign = null;
         if (Plugin.UseGarterioModel.Value && BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(GarterioGuid, out var garterio) && garterio.Instance)
         {
-            forgn = garterio.Instance.GetType().Assembly;
+            foreign = garterio.Instance.GetType().Assembly;
             // His body and display templates are found by name; his own behaviours are stripped from the clones below.
-            var sup = Resources.FindObjectsOfTypeAll<CharacterBody>()
+            var garterioBody = Resources.FindObjectsOfTypeAll<CharacterBody>()
                 .FirstOrDefault(b => b.GetType() == typeof(CharacterBody) && b.name.Contains("Trainer") && !b.name.StartsWith("PokeTrainer") && b.GetComponent<SkillLocator>() && b.GetComponent<ModelLocator>());
-            var supDisp = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name.Contains("Trainer") && g.name.Contains("Display") && !g.name.StartsWith("PokeTrainer"));
-            if (sup)
+            var garterioDisplay = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name.Contains("Trainer") && g.name.Contains("Display") && !g.name.StartsWith("PokeTrainer"));
+            if (garterioBody)
             {
-                srcBody = sup.gameObject;
-                if (supDisp)
+                srcBody = garterioBody.gameObject;
+                if (garterioDisplay)
                 {
-                    srcDisp = supDisp;
+                    srcDisp = garterioDisplay;
                 }
 
-                Plugin.Log.LogInfo("Using the trainer model from Garterio's Pokemon Trainer (" + sup.name + ").");
+                Plugin.Log.LogInfo("Using the trainer model from Garterio's Pokemon Trainer (" + garterioBody.name + ").");
             }
             else
             {
@@ -94,13 +94,13 @@ public static class TrainerSurvivor
         }
 
         BodyPrefab = PrefabAPI.InstantiateClone(srcBody, "PokeTrainerBody", true);
-        if (srcBody != bodySrc) { StripForeign(BodyPrefab, forgn); }
+        if (srcBody != commandoBody) { StripForeign(BodyPrefab, foreign); }
         var body = BodyPrefab.GetComponent<CharacterBody>();
         body.baseNameToken = "POKETRAINER_NAME";
         body.subtitleNameToken = "POKETRAINER_SUBTITLE";
         body.bodyColor = new Color(0.95f, 0.3f, 0.25f);
         // Only the plain Commando model gets the bundled portrait.
-        if (srcBody == bodySrc)
+        if (srcBody == commandoBody)
         {
             var portrait = LoadTex("portrait.png");
             if (portrait)
@@ -123,12 +123,12 @@ public static class TrainerSurvivor
         }
 
         DisplayPrefab = PrefabAPI.InstantiateClone(srcDisp, "PokeTrainerDisplay", false);
-        if (srcDisp != dispSrc) { StripForeign(DisplayPrefab, forgn); }
+        if (srcDisp != commandoDisplay) { StripForeign(DisplayPrefab, foreign); }
         DisplayPrefab.transform.localScale *= Plugin.TrainerSize.Value;
         // The guard keeps the display at the configured size while its renderers load.
         DisplayPrefab.AddComponent<DisplaySizeGuard>();
         // With his model, the skins are rebuilt and both prefabs get the skin fix.
-        if (srcDisp != dispSrc)
+        if (srcDisp != commandoDisplay)
         {
             SkinRebuild.Run(BodyPrefab, DisplayPrefab);
             SkinFix.AddTo(DisplayPrefab);
