@@ -53,14 +53,14 @@ namespace PokeTrainer
         public static float ExecuteRaw(Moves.MoveDef mv, CharacterBody user, CharacterBody target, string[] userTypes)
         {
             Face(user, target, 0.8f);
-            float coef = target ? Moves.Effectiveness(mv.type, Moves.TypesOf(target)) : 1f;
+            float effect = target ? Moves.Effectiveness(mv.type, Moves.TypesOf(target)) : 1f;
             float charge = MoveAnims.ChargeTime(mv.name);
             bool contact = target && MoveAnims.IsContact(mv.name);
             if (user && (charge > 0f || contact))
             {
                 MoveFxMsg.Play(mv, user, target, 0);
                 Plugin.Instance.StartCoroutine(Choreo(mv, user, target, userTypes, charge, contact));
-                return coef;
+                return effect;
             }
             MoveFxMsg.Play(mv, user, target, 1);
             Plant(user, target, Channel(mv) ? 1.1f : 0.5f);

@@ -28,7 +28,7 @@ namespace PokeTrainer
         private static readonly Dictionary<string, Material> mats = new Dictionary<string, Material>();
         private static readonly Dictionary<string, Texture2D> texs = new Dictionary<string, Texture2D>();
 
-        private static Shader AddShader()
+        private static Shader AdditiveShader()
         {
             return Shader.Find("Legacy Shaders/Particles/Additive")
                 ?? Shader.Find("Particles/Additive")
@@ -106,7 +106,7 @@ namespace PokeTrainer
             string key = tex + (additive ? "+" : "a");
             Material m;
             if (mats.TryGetValue(key, out m) && m) return m;
-            m = new Material(additive ? AddShader() : AlphaShader());
+            m = new Material(additive ? AdditiveShader() : AlphaShader());
             m.mainTexture = Tex(tex);
             if (m.HasProperty("_TintColor")) m.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
             mats[key] = m;

@@ -42,8 +42,8 @@ namespace PokeTrainer
                 foreach (string pair in HeightData.Split(','))
                 {
                     string[] kv = pair.Split(':');
-                    if (kv.Length == 2 && int.TryParse(kv[1], out int cm))
-                        heights[kv[0]] = cm / 10f;
+                    if (kv.Length == 2 && int.TryParse(kv[1], out int dm))
+                        heights[kv[0]] = dm / 10f;
                 }
             }
             var key = new string((name ?? "").ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
