@@ -284,10 +284,10 @@ namespace PokeTrainer
                 + "Safari Zone! Here are your SAFARI BALLS - use as many as you like. Throw BAIT [1] "
                 + "to calm a Pokemon, or a ROCK [2] to rile it up. Rare Pokemon are hiding in the tall "
                 + "grass. Good luck!</color>");
-            Plugin.Instance.StartCoroutine(Run1());
+            Plugin.Instance.StartCoroutine(RunSafari());
         }
 
-        static System.Collections.IEnumerator Run1()
+        static System.Collections.IEnumerator RunSafari()
         {
             bool warned = false;
             while (active && Time.time < endsAt)
@@ -489,26 +489,26 @@ namespace PokeTrainer
         }
 
         /// <summary>The throw's effect on a specific target.</summary>
-        public static void ThrowAt(CharacterBody trainer, CharacterBody best, bool rock)
+        public static void ThrowAt(CharacterBody trainer, CharacterBody target, bool rock)
         {
-            if (!NetworkServer.active || !trainer || !best) { return; }
-            mood.TryGetValue(best, out var m);
-            string name = best.GetDisplayName();
+            if (!NetworkServer.active || !trainer || !target) { return; }
+            mood.TryGetValue(target, out var m);
+            string name = target.GetDisplayName();
             if (rock)
             {
                 m.riledUntil = Time.time + 6f;
                 m.calmUntil = 0f;
-                rocks.TryGetValue(best, out int nr);
-                rocks[best] = ++nr;
+                rocks.TryGetValue(target, out int nr);
+                rocks[target] = ++nr;
                 if (nr == 1)
                 {   // the first rock HURTS - a healthy one is knocked down to half
                     // of its max health, never down to a knock-out
-                    HealthComponent hc = best.healthComponent;
+                    HealthComponent hc = target.healthComponent;
                     if (hc && hc.combinedHealthFraction > 0.5f)
                     {
                         hc.TakeDamage(new DamageInfo
                         {
-                            attacker = trainer.gameObject, position = best.corePosition,
+                            attacker = trainer.gameObject, position = target.corePosition,
                             damage = hc.combinedHealth - hc.fullCombinedHealth * 0.5f,
                             procCoefficient = 0f, damageType = RoR2.DamageType.NonLethal | RoR2.DamageType.BypassArmor,
                             damageColorIndex = DamageColorIndex.Default
@@ -519,7 +519,7 @@ namespace PokeTrainer
                 else
                 {   // every rock after the first DAZES - no more health taken
                     // (which could otherwise put the Pokemon down)
-                    Weaken.Daze(best);
+                    Weaken.Daze(target);
                     Plugin.Say(Plugin.Trainer(trainer.master, "Threw a ROCK! Wild " + name + " is dazed!"));
                 }
             }
@@ -529,10 +529,10 @@ namespace PokeTrainer
                 m.riledUntil = 0f;
                 Plugin.Say(Plugin.Trainer(trainer.master, "Threw some BAIT! Wild " + name + " is eating!"));
             }
-            mood[best] = m;
+            mood[target] = m;
             // held bait/rock graphic
-            MoveFxMsg.PlaySpecial("__safarithrow", rock ? "rock" : "bait", best);
-            if (!rock || rocks[best] < 2) { MaybeFlee(best, 1.2f); }
+            MoveFxMsg.PlaySpecial("__safarithrow", rock ? "rock" : "bait", target);
+            if (!rock || rocks[target] < 2) { MaybeFlee(target, 1.2f); }
         }
 
         static void End(bool announce)

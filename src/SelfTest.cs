@@ -33,7 +33,7 @@ namespace PokeTrainer
                 Hud.Banner("Self-test: start a run first (as host)", Color.yellow, 3f);
                 return;
             }
-            Plugin.Instance.StartCoroutine(Run1());
+            Plugin.Instance.StartCoroutine(RunAll());
         }
 
         private static void Report(bool ok, string name, string detail)
@@ -42,7 +42,7 @@ namespace PokeTrainer
             Plugin.Log.LogInfo("[SELFTEST] " + (ok ? "PASS " : "FAIL ") + name + (string.IsNullOrEmpty(detail) ? "" : "  (" + detail + ")"));
         }
 
-        private static IEnumerator Run1()
+        private static IEnumerator RunAll()
         {
             running = true;
             pass = fail = 0;
@@ -196,13 +196,13 @@ namespace PokeTrainer
 
         private static void CheckPerson(GameObject root, string key)
         {
-            var starts = root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name.StartsWith(key));
-            if (!starts)
+            var person = root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name.StartsWith(key));
+            if (!person)
             {
                 Report(false, key + " standing", "not in the bundle / not spawned");
                 return;
             }
-            var bones = starts.GetComponentsInChildren<Transform>(true);
+            var bones = person.GetComponentsInChildren<Transform>(true);
             var hips = bones.FirstOrDefault(t => t.name == "Hips") ?? bones.FirstOrDefault(t => t.name == "Waist");
             var head = bones.FirstOrDefault(t => t.name == "Head");
             if (!hips || !head)
@@ -440,19 +440,19 @@ namespace PokeTrainer
             Report(awake == 0, "Safari Pokemon don't fight", awake + " with their AI on");
 
             // Throwing rocks: first hurts, second weakens
-            var rock = Safari.MonBodies.FirstOrDefault(b => b.healthComponent.combinedHealthFraction > 0.9f);
-            if (rock)
+            var target = Safari.MonBodies.FirstOrDefault(b => b.healthComponent.combinedHealthFraction > 0.9f);
+            if (target)
             {
-                Safari.ThrowAt(me, rock, true);
+                Safari.ThrowAt(me, target, true);
                 yield return new WaitForSeconds(0.3f);
-                Report(rock && rock.healthComponent.combinedHealthFraction <= 0.55f && rock.healthComponent.alive, "first rock: half health",
-                    rock ? (rock.healthComponent.combinedHealthFraction * 100f).ToString("0") + "%" : "gone");
-                if (rock) Safari.ThrowAt(me, rock, true);
+                Report(target && target.healthComponent.combinedHealthFraction <= 0.55f && target.healthComponent.alive, "first rock: half health",
+                    target ? (target.healthComponent.combinedHealthFraction * 100f).ToString("0") + "%" : "gone");
+                if (target) Safari.ThrowAt(me, target, true);
                 yield return new WaitForSeconds(0.3f);
-                Report(rock && Weaken.IsWeak(rock), "second rock: dazed", null);
-                if (rock)
+                Report(target && Weaken.IsWeak(target), "second rock: dazed", null);
+                if (target)
                 {
-                    Capture.ServerTryCapture(me, rock, 1f, -1);
+                    Capture.ServerTryCapture(me, target, 1f, -1);
                     Report(Capture.LastNote.StartsWith("thrown: ball 0"), "Safari Ball throw", Capture.LastNote);
                     Report(TrainerItems.TotalBalls(me.inventory) == ballsBefore, "Safari Balls don't use your Poke Balls", ballsBefore + " -> " + TrainerItems.TotalBalls(me.inventory));
                     yield return new WaitForSeconds(6.6f);

@@ -44,12 +44,12 @@ namespace PokeTrainer
             {
                 if (Run.instance.stageClearCount >= 1 && UnityEngine.Random.value < Plugin.StampedeChance.Value)
                     if (!TeleporterInteraction.instance || !TeleporterInteraction.instance.isInFinalSequence)
-                        yield return Run1();
+                        yield return RunStampede();
                 yield return new WaitForSeconds(UnityEngine.Random.Range(300f, 420f));
             }
         }
 
-        static IEnumerator Run1()
+        static IEnumerator RunStampede()
         {
             var players = PlayerCharacterMasterController.instances.Select(p => p && p.master ? p.master.GetBody() : null)
                 .Where(b => b).ToList();
