@@ -39,7 +39,7 @@ namespace PokeTrainer
         float nextQuickSwap;
         // Seconds of combat the tag-team gauge takes to fully charge.
         public const float TagCharge = 75f;
-        bool readyToldAt;
+        bool readyTold;
 
         public const float TagSeconds = 15f;
         public CharacterMaster tagMaster;
@@ -234,7 +234,7 @@ namespace PokeTrainer
             var masterPrefab = MasterCatalog.FindMasterPrefab(m.MasterName);
             if (!masterPrefab) return null;
 
-            var def = new MasterSummon
+            var master = new MasterSummon
             {
                 masterPrefab = masterPrefab,
                 position = pos,
@@ -245,7 +245,7 @@ namespace PokeTrainer
                 inventoryToCopy = trainer.inventory,
                 inventoryItemCopyFilter = CopyFilter,
             }.Perform();
-            if (!def) return null;
+            if (!master) return null;
 
             // Send-out effect, different for shinies.
             var fx = GarterioArt.SpawnEffect(m.shiny);
@@ -255,35 +255,35 @@ namespace PokeTrainer
             // Base partner strength from the config.
             int partnerHp = Mathf.RoundToInt(Plugin.PartnerHealth.Value * 10f);
             int partnerDmg = Mathf.RoundToInt(Plugin.PartnerDamage.Value * 10f);
-            if (partnerHp > 0) def.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, partnerHp);
-            if (partnerDmg > 0) def.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, partnerDmg);
+            if (partnerHp > 0) master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, partnerHp);
+            if (partnerDmg > 0) master.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, partnerDmg);
 
             // Extra stat stacks for its level.
             int stacks = LevelStacks(m.level);
             if (stacks > 0)
             {
-                def.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, stacks);
-                def.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, stacks);
+                master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, stacks);
+                master.inventory.GiveItemPermanent(RoR2Content.Items.BoostDamage, stacks);
             }
 
             if (m.elite != EquipmentIndex.None)
             {
-                var elInv = def.inventory;
+                var elInv = master.inventory;
                 var loc = new EquipmentLocation { slot = elInv.activeEquipmentSlot,
                     @set = elInv.FindBestEquipmentLocationOrCurrent(ref Inventory.EquipmentLocationQueryArgs.defaultPickup).@set };
                 elInv.SetEquipmentIndex(m.elite, ref loc);
             }
 
-            if (m.hp < 0.999f) StartCoroutine(ApplyHpLater(def, m.hp));
-            if (m.dex != null) StartCoroutine(Pokedex.TagWhenReady(def, m.dex, m.shiny));
+            if (m.hp < 0.999f) StartCoroutine(ApplyHpLater(master, m.hp));
+            if (m.dex != null) StartCoroutine(Pokedex.TagWhenReady(master, m.dex, m.shiny));
 
-            var moves = def.gameObject.AddComponent<PartnerMoves>();
+            var moves = master.gameObject.AddComponent<PartnerMoves>();
             moves.party = this;
             moves.member = m;
 
-            def.gameObject.AddComponent<Bodyguard>().trainer = trainer;
+            master.gameObject.AddComponent<Bodyguard>().trainer = trainer;
 
-            return def;
+            return master;
         }
 
         static bool CopyFilter(ItemIndex index)
@@ -378,7 +378,7 @@ namespace PokeTrainer
             var spawned = SpawnMember(m, Plugin.GroundAt(body.footPosition + side + body.transform.forward * 2f) + Vector3.up * 0.5f, body);
             if (!spawned) return;
 
-            combo = 0f; readyToldAt = false;
+            combo = 0f; readyTold = false;
             tagMaster = spawned; tagMember = m;
             spawned.gameObject.AddComponent<TagTeamMark>();
             StartCoroutine(Pokedex.CryWhenReady(spawned.GetBody(), Cry.Kind.Name, 1f));
@@ -720,9 +720,9 @@ namespace PokeTrainer
             // Gauge charges steadily while a partner is out.
             if (activeMaster && !tagMaster)
                 combo = Mathf.Min(Mathf.Max(1, Plugin.FinisherHits.Value), combo + Time.fixedDeltaTime * Mathf.Max(1, Plugin.FinisherHits.Value) / TagCharge);
-            if (!readyToldAt && combo >= Mathf.Max(1, Plugin.FinisherHits.Value) && trainer)
+            if (!readyTold && combo >= Mathf.Max(1, Plugin.FinisherHits.Value) && trainer)
             {
-                readyToldAt = true;
+                readyTold = true;
                 Plugin.Say(Plugin.Trainer(trainer, "Tag team is ready! <color=#aaaaaa>[" + Plugin.FinisherKey.Value + " / pad B]</color>"));
             }
 
