@@ -436,9 +436,9 @@ namespace PokeTrainer
         {
             if (!user) yield break;
             // a red-and-white marker above the head
-            var col = user.corePosition + Vector3.up * (user.radius + 1.2f);
-            MoveFx.Burst(col, MoveFx.C("#ffffff"), MoveFx.C("#ff5a4e"), 1, 0f, 1.4f, 0.8f, "star");
-            MoveFx.Ring(col, MoveFx.C("#ff5a4e"), 0.2f, 1.6f, 0.4f);
+            var mark = user.corePosition + Vector3.up * (user.radius + 1.2f);
+            MoveFx.Burst(mark, MoveFx.C("#ffffff"), MoveFx.C("#ff5a4e"), 1, 0f, 1.4f, 0.8f, "star");
+            MoveFx.Ring(mark, MoveFx.C("#ff5a4e"), 0.2f, 1.6f, 0.4f);
             var local = LocalUserManager.GetFirstLocalUser()?.cachedBody;
             if (local && (local.corePosition - user.corePosition).sqrMagnitude < 60f * 60f)
             {

@@ -253,11 +253,11 @@ namespace PokeTrainer
             if (Time.unscaledTime < openedAt + 0.35f) return;   // don't let the key that opened it close it
 
             partySlide = Mathf.MoveTowards(partySlide, partyOpen ? 1f : 0f, Time.unscaledDeltaTime * 5f);
-            List<Entry> box_ = BoxList();
-            int boxes = Boxes(box_.Count);
+            List<Entry> boxList = BoxList();
+            int boxes = Boxes(boxList.Count);
             box = Mathf.Clamp(box, 0, boxes - 1);
 
-            bool L = Input.GetKeyDown(KeyCode.UpArrow) || Pad.Nav(Pad.B.Up), D = Input.GetKeyDown(KeyCode.DownArrow) || Pad.Nav(Pad.B.Down), Lt = Input.GetKeyDown(KeyCode.LeftArrow) || Pad.Nav(Pad.B.Left), R = Input.GetKeyDown(KeyCode.RightArrow) || Pad.Nav(Pad.B.Right);
+            bool U = Input.GetKeyDown(KeyCode.UpArrow) || Pad.Nav(Pad.B.Up), D = Input.GetKeyDown(KeyCode.DownArrow) || Pad.Nav(Pad.B.Down), L = Input.GetKeyDown(KeyCode.LeftArrow) || Pad.Nav(Pad.B.Left), R = Input.GetKeyDown(KeyCode.RightArrow) || Pad.Nav(Pad.B.Right);
             bool A = Input.GetKeyDown(KeyCode.Alpha1) || Pad.Down(Pad.B.A), B = Input.GetKeyDown(KeyCode.Alpha2) || Pad.Down(Pad.B.Bk);
             bool boxL = Input.GetKeyDown(KeyCode.LeftBracket) || Input.GetKeyDown(KeyCode.PageUp) || Pad.Down(Pad.B.LB);
             bool boxR = Input.GetKeyDown(KeyCode.RightBracket) || Input.GetKeyDown(KeyCode.PageDown) || Pad.Down(Pad.B.RB);
@@ -272,21 +272,21 @@ namespace PokeTrainer
                 Play("pc_bag_pocket");
             }
 
-            if (partyOpen && Current == Mode.Storage) { PartyInput(L, D, Lt, R, A, B); return; }
+            if (partyOpen && Current == Mode.Storage) { PartyInput(U, D, L, R, A, B); return; }
             if (B && Current == Mode.Storage && (area == Area.Header || area == Area.Buttons)) { Close(); return; }
 
             switch (area)
             {
                 case Area.Header:
-                    if (Lt || R) { box = (box + (R ? 1 : boxes - 1)) % boxes; Play("pc_bag_pocket"); }
+                    if (L || R) { box = (box + (R ? 1 : boxes - 1)) % boxes; Play("pc_bag_pocket"); }
                     if (D) { area = Area.Box; slot = Mathf.Clamp(slot % 6, 0, 5); Play("pc_bag_cursor", 0.4f); }
-                    if (L && Current == Mode.Storage) { area = Area.Buttons; Play("pc_bag_cursor", 0.4f); }
+                    if (U && Current == Mode.Storage) { area = Area.Buttons; Play("pc_bag_cursor", 0.4f); }
                     break;
 
                 case Area.Buttons:
-                    if (Lt || R) { button = 1 - button; Play("pc_bag_cursor", 0.4f); }
+                    if (L || R) { button = 1 - button; Play("pc_bag_cursor", 0.4f); }
                     if (D) { area = Area.Header; Play("pc_bag_cursor", 0.4f); }
-                    if (L) { area = Area.Box; slot = 24 + (button == 0 ? 0 : 5); Play("pc_bag_cursor", 0.4f); }
+                    if (U) { area = Area.Box; slot = 24 + (button == 0 ? 0 : 5); Play("pc_bag_cursor", 0.4f); }
                     if (A)
                     {
                         Play("pc_select");
@@ -296,9 +296,9 @@ namespace PokeTrainer
                     break;
 
                 default: // Box grid
-                    if (Lt) { slot = (slot % 6 == 0) ? slot + 5 : slot - 1; Play("pc_bag_cursor", 0.4f); }
+                    if (L) { slot = (slot % 6 == 0) ? slot + 5 : slot - 1; Play("pc_bag_cursor", 0.4f); }
                     if (R) { slot = (slot % 6 == 5) ? slot - 5 : slot + 1; Play("pc_bag_cursor", 0.4f); }
-                    if (L) { if (slot < 6) area = Area.Header; else slot -= 6; Play("pc_bag_cursor", 0.4f); }
+                    if (U) { if (slot < 6) area = Area.Header; else slot -= 6; Play("pc_bag_cursor", 0.4f); }
                     if (D)
                     {
                         if (slot >= 24)
@@ -310,31 +310,31 @@ namespace PokeTrainer
                         Play("pc_bag_cursor", 0.4f);
                     }
                     int idx = box * Journey.BoxSize + slot;
-                    if (A) BoxPress(idx, box_);
+                    if (A) BoxPress(idx, boxList);
                     if (B)
                     {
                         if (heldArea >= 0) { heldArea = -1; Play("pc_select"); }
                         else if (Current == Mode.Storage) { Close(); return; }
                     }
-                    if (Current == Mode.Storage && release && idx < box_.Count && heldArea < 0)
+                    if (Current == Mode.Storage && release && idx < boxList.Count && heldArea < 0)
                     {
                         if (Confirm("rb" + idx))
                         {
                             Send(PcMsg.Act.ReleaseBox, 0, idx);
                             Play("pc_ball");
-                            Say("Bye-bye, " + Name(box_[idx].dex) + "!");
+                            Say("Bye-bye, " + Name(boxList[idx].dex) + "!");
                         }
-                        else Say("Release " + Name(box_[idx].dex) + "?\nPress " + Pad.P("3", "X") + " again.");
+                        else Say("Release " + Name(boxList[idx].dex) + "?\nPress " + Pad.P("3", "X") + " again.");
                     }
-                    if (Current == Mode.Storage && trade && idx < box_.Count && heldArea < 0)
+                    if (Current == Mode.Storage && trade && idx < boxList.Count && heldArea < 0)
                     {
                         if (Confirm("tb" + idx))
                         {
                             Send(PcMsg.Act.TradeBox, 0, idx);
                             Play("pc_ball");
-                            Say(Name(box_[idx].dex) + " was sent to your friend!");
+                            Say(Name(boxList[idx].dex) + " was sent to your friend!");
                         }
-                        else Say("Trade " + Name(box_[idx].dex) + "?\nPress " + Pad.P("4", "Y") + " again.");
+                        else Say("Trade " + Name(boxList[idx].dex) + "?\nPress " + Pad.P("4", "Y") + " again.");
                     }
                     break;
             }
@@ -375,12 +375,12 @@ namespace PokeTrainer
             Play("pc_select");
         }
 
-        void PartyInput(bool L, bool D, bool Lt, bool R, bool A, bool B)
+        void PartyInput(bool U, bool D, bool L, bool R, bool A, bool B)
         {
             List<Entry> party = PartyList();
-            if (L) { partySlot = partySlot == 0 ? 0 : (partySlot == 1 ? 6 : partySlot - 1); if (partySlot == 0) partySlot = 6; Play("pc_bag_cursor", 0.4f); }
+            if (U) { partySlot = partySlot == 0 ? 0 : (partySlot == 1 ? 6 : partySlot - 1); if (partySlot == 0) partySlot = 6; Play("pc_bag_cursor", 0.4f); }
             if (D) { partySlot = partySlot == 6 ? 1 : (partySlot == 0 ? 6 : partySlot + 1); Play("pc_bag_cursor", 0.4f); }
-            if (Lt) { partySlot = 0; Play("pc_bag_cursor", 0.4f); }
+            if (L) { partySlot = 0; Play("pc_bag_cursor", 0.4f); }
             if (R && partySlot == 0) { partySlot = 1; Play("pc_bag_cursor", 0.4f); }
             if (B)
             {
@@ -475,9 +475,9 @@ namespace PokeTrainer
             int boxes = Boxes(list.Count);
             box = Mathf.Clamp(box, 0, boxes - 1);
 
-            bool L = Input.GetKeyDown(KeyCode.UpArrow) || Input.GetKeyDown(KeyCode.W) || Pad.Nav(Pad.B.Up);
+            bool U = Input.GetKeyDown(KeyCode.UpArrow) || Input.GetKeyDown(KeyCode.W) || Pad.Nav(Pad.B.Up);
             bool D = Input.GetKeyDown(KeyCode.DownArrow) || Input.GetKeyDown(KeyCode.S) || Pad.Nav(Pad.B.Down);
-            bool Lt = Input.GetKeyDown(KeyCode.LeftArrow) || Input.GetKeyDown(KeyCode.A) || Pad.Nav(Pad.B.Left);
+            bool L = Input.GetKeyDown(KeyCode.LeftArrow) || Input.GetKeyDown(KeyCode.A) || Pad.Nav(Pad.B.Left);
             bool R = Input.GetKeyDown(KeyCode.RightArrow) || Input.GetKeyDown(KeyCode.D) || Pad.Nav(Pad.B.Right);
             bool A = Input.GetKeyDown(KeyCode.Alpha1) || Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.Space) || Pad.Down(Pad.B.A);
             bool B = Input.GetKeyDown(KeyCode.Alpha2) || Pad.Down(Pad.B.Bk);
@@ -495,15 +495,15 @@ namespace PokeTrainer
             // Arrows follow the grid: the party is one column of 6, the box 6 columns by 5 rows.
             if (liteFocusParty)
             {
-                if (L) liteCursor = (liteCursor + 5) % 6;
+                if (U) liteCursor = (liteCursor + 5) % 6;
                 if (D) liteCursor = (liteCursor + 1) % 6;
                 if (R) { liteFocusParty = false; liteCursor = 0; }
             }
             else
             {
-                if (L) liteCursor = (liteCursor + 24) % 30;
+                if (U) liteCursor = (liteCursor + 24) % 30;
                 if (D) liteCursor = (liteCursor + 6) % 30;
-                if (Lt)
+                if (L)
                 {
                     if (liteCursor % 6 == 0) { liteFocusParty = true; liteCursor = Mathf.Min(5, liteCursor / 6); }
                     else liteCursor -= 1;
@@ -514,7 +514,7 @@ namespace PokeTrainer
                     else liteCursor += 1;
                 }
             }
-            if (L || D || Lt || R) Play("pc_bag_cursor", 0.3f);
+            if (U || D || L || R) Play("pc_bag_cursor", 0.3f);
             if (A) LiteClick(liteFocusParty, liteFocusParty ? liteCursor : box * Journey.BoxSize + liteCursor, party, list);
             if (releaseKey) LiteRelease(party, list);
         }
@@ -767,8 +767,8 @@ namespace PokeTrainer
                 GUI.EndGroup();
             }
 
-            List<Entry> box_ = BoxList();
-            int boxes = Boxes(box_.Count);
+            List<Entry> boxList = BoxList();
+            int boxes = Boxes(boxList.Count);
             int idx = box * Journey.BoxSize + slot;
             List<Entry> party = Current == Mode.Storage ? PartyList() : new List<Entry>();
 
@@ -777,9 +777,9 @@ namespace PokeTrainer
             // The Pokemon to show in the info panel: the held one, else the one under the cursor.
             Entry? focus = null;
             if (heldArea == 0 && heldIndex < party.Count) focus = party[heldIndex];
-            else if (heldArea == 1 && heldIndex < box_.Count) focus = box_[heldIndex];
+            else if (heldArea == 1 && heldIndex < boxList.Count) focus = boxList[heldIndex];
             else if (partyOpen && partySlot < party.Count && Current == Mode.Storage) focus = party[partySlot];
-            else if (area == Area.Box && idx < box_.Count) focus = box_[idx];
+            else if (area == Area.Box && idx < boxList.Count) focus = boxList[idx];
             // The info panel, 72 wide on the left.
             if (focus.HasValue)
             {
@@ -808,10 +808,10 @@ namespace PokeTrainer
             for (int i = 0; i < Journey.BoxSize; i++)
             {
                 int n = box * Journey.BoxSize + i;
-                if (n >= box_.Count) break;
+                if (n >= boxList.Count) break;
                 if (heldArea == 1 && heldIndex == n) continue;
                 float x = 88 + (i % 6) * 24 + 12, y = 24 + (i / 6) * 24 + 14;
-                DrawIcon(box_[n].dex, x, y, area == Area.Box && i == slot && !partyOpen);
+                DrawIcon(boxList[n].dex, x, y, area == Area.Box && i == slot && !partyOpen);
             }
 
             if (Current == Mode.Storage)
@@ -847,7 +847,7 @@ namespace PokeTrainer
             h.y += Mathf.Sin(Time.unscaledTime * 5f) * 1.5f;   // it bobs beside what it points at
             if (heldArea >= 0)
             {
-                List<Entry> src = heldArea == 0 ? party : box_;
+                List<Entry> src = heldArea == 0 ? party : boxList;
                 if (heldIndex < src.Count) DrawIcon(src[heldIndex].dex, h.x + 10, h.y + 26, true, 1f);
             }
             Texture2D hand = T("pchand");

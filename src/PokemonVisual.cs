@@ -62,11 +62,11 @@ public class PokemonVisual : MonoBehaviour
         {
             float want = hit.point.y - bottomOff;
             Vector3 cur = custom.transform.position;
-            bool onSlope = body.footPosition.y - hit.point.y < 0.5f;
+            bool groundNearFeet = body.footPosition.y - hit.point.y < 0.5f;
             if (cur.y < want - 0.25f)
                 // Below the surface: snap up.
                 custom.transform.position = new Vector3(cur.x, want, cur.z);
-            else if (onSlope && Time.time - appliedAt < 3f && cur.y > want + 0.35f)
+            else if (groundNearFeet && Time.time - appliedAt < 3f && cur.y > want + 0.35f)
                 // For a few seconds after applying, ease the feet down onto the surface, but only where the ray
                 // found ground near the feet.
                 custom.transform.position = new Vector3(cur.x, Mathf.Lerp(cur.y, want, 1f - Mathf.Exp(-Time.deltaTime * 10f)), cur.z);
