@@ -64,8 +64,8 @@ namespace PokeTrainer
         {
             if (!NetworkServer.active || !master || !ai || !trainer) return;
             CharacterBody me = master.GetBody();
-            CharacterBody boss = trainer.GetBody();
-            if (!me || !boss) return;
+            CharacterBody trainerBody = trainer.GetBody();
+            if (!me || !trainerBody) return;
 
             if (!driversSet)
             {
@@ -73,10 +73,10 @@ namespace PokeTrainer
                 driversSet = true;
             }
 
-            if (ai.leader.gameObject != boss.gameObject)
-                ai.leader.gameObject = boss.gameObject;
+            if (ai.leader.gameObject != trainerBody.gameObject)
+                ai.leader.gameObject = trainerBody.gameObject;
 
-            float dist = Vector3.Distance(me.corePosition, boss.corePosition);
+            float dist = Vector3.Distance(me.corePosition, trainerBody.corePosition);
 
             // Stuck: pushing towards the trainer but barely moving → blast it clear.
             stuckCheck += Time.fixedDeltaTime;
@@ -97,13 +97,13 @@ namespace PokeTrainer
             // Pull them back only as a LAST resort — when they've drifted far off, are visibly
             // stuck far away, or have fallen away into the pit — and warp close.
             float teleportDist = Mathf.Max(Plugin.TeleportDistance.Value, (runBackDriver ? runBackDriver.minDistance : 0f) + 15f);
-            bool fellAway = me.corePosition.y < boss.corePosition.y - 25f;
+            bool fellAway = me.corePosition.y < trainerBody.corePosition.y - 25f;
             if (Time.time > nextTeleport && (dist > teleportDist || stuckTimer >= 6f || fellAway))
             {
-                Vector3 offset = boss.transform.right * (Random.value < 0.5f ? -2.5f : 2.5f) - boss.transform.forward * 1.5f;
-                Vector3 dest = Plugin.GroundAt(boss.footPosition + offset);
+                Vector3 offset = trainerBody.transform.right * (Random.value < 0.5f ? -2.5f : 2.5f) - trainerBody.transform.forward * 1.5f;
+                Vector3 dest = Plugin.GroundAt(trainerBody.footPosition + offset);
                 // Never travel into a different storey (e.g. back up the stairs to the way-back).
-                if (Mathf.Abs(dest.y - boss.footPosition.y) > 2.5f) dest = boss.footPosition;
+                if (Mathf.Abs(dest.y - trainerBody.footPosition.y) > 2.5f) dest = trainerBody.footPosition;
                 TeleportHelper.TeleportBody(me, dest + Vector3.up * 0.5f, false);
                 stuckTimer = 0f;
                 nextTeleport = Time.time + 4f;
@@ -123,10 +123,10 @@ namespace PokeTrainer
             thinkTimer -= Time.fixedDeltaTime;
             if (thinkTimer > 0f) return;
             thinkTimer = 0.4f;
-            PickTarget(me, boss);
+            PickTarget(me, trainerBody);
         }
 
-        void PickTarget(CharacterBody me, CharacterBody boss)
+        void PickTarget(CharacterBody me, CharacterBody trainerBody)
         {
             float radius = Plugin.ProtectRadius.Value;
 
@@ -138,7 +138,7 @@ namespace PokeTrainer
             CharacterBody trainerTarget = trainerParty ? trainerParty.markedTarget : null;
             if (trainerTarget && Weaken.HandsOff(trainerTarget)) trainerTarget = null;
             bool nearbyTrainerTarget = trainerTarget && trainerTarget.healthComponent && trainerTarget.healthComponent.alive
-                && Vector3.Distance(trainerTarget.corePosition, boss.corePosition) < radius * 2.5f;
+                && Vector3.Distance(trainerTarget.corePosition, trainerBody.corePosition) < radius * 2.5f;
 
             // While the trainer's target is at hand, the pokemon may roam further to stay
             // with the battle.
@@ -158,46 +158,46 @@ namespace PokeTrainer
             }
 
             // 1. Drop everything else and go for a nearby boss.
-            CharacterBody boss2 = CharacterBody.readOnlyInstancesList.FirstOrDefault(b =>
+            CharacterBody nearBoss = CharacterBody.readOnlyInstancesList.FirstOrDefault(b =>
                 b && (b.isBoss || b.isChampion) && b.healthComponent && b.healthComponent.alive
                 && b.teamComponent && b.teamComponent.teamIndex != TeamIndex.Player
                 && !Weaken.HandsOff(b)
-                && Vector3.Distance(b.corePosition, boss.corePosition) < radius * 2f);
-            if (boss2)
+                && Vector3.Distance(b.corePosition, trainerBody.corePosition) < radius * 2f);
+            if (nearBoss)
             {
-                if (ai.currentEnemy.gameObject != boss2.gameObject)
+                if (ai.currentEnemy.gameObject != nearBoss.gameObject)
                 {
-                    ai.currentEnemy.gameObject = boss2.gameObject;
-                    ai.currentEnemy.bestHurtBox = boss2.mainHurtBox;
+                    ai.currentEnemy.gameObject = nearBoss.gameObject;
+                    ai.currentEnemy.bestHurtBox = nearBoss.mainHurtBox;
                 }
                 ai.enemyAttention = 1f;
                 return;
             }
 
             // 2. Did something attack its trainer? Help its trainer right back.
-            var health = boss.healthComponent;
+            var health = trainerBody.healthComponent;
             GameObject lastAttacker = health ? health.lastHitAttacker : null;
             var ac = lastAttacker ? lastAttacker.GetComponent<CharacterBody>() : null;
             if (ac && ac.healthComponent && ac.healthComponent.alive && ac.teamComponent
-                && ac.teamComponent.teamIndex != boss.teamComponent.teamIndex
+                && ac.teamComponent.teamIndex != trainerBody.teamComponent.teamIndex
                 && health.timeSinceLastHit < 5f && !Weaken.HandsOffAuto(ac)
-                && Vector3.Distance(ac.corePosition, boss.corePosition) < radius * 1.5f)
+                && Vector3.Distance(ac.corePosition, trainerBody.corePosition) < radius * 1.5f)
                 aggressor = ac;
 
             // Stick with a fight already in progress.
             CharacterBody current = ai.currentEnemy.characterBody;
             if (current && Weaken.HandsOffAuto(current)) current = null;
             if (!aggressor && current && current.healthComponent && current.healthComponent.alive
-                && Vector3.Distance(current.corePosition, boss.corePosition) < radius)
+                && Vector3.Distance(current.corePosition, trainerBody.corePosition) < radius)
                 return;
 
             if (!aggressor)
             {
                 var search = new BullseyeSearch
                 {
-                    searchOrigin = boss.corePosition,
+                    searchOrigin = trainerBody.corePosition,
                     maxDistanceFilter = radius,
-                    teamMaskFilter = TeamMask.GetEnemyTeams(boss.teamComponent.teamIndex),
+                    teamMaskFilter = TeamMask.GetEnemyTeams(trainerBody.teamComponent.teamIndex),
                     sortMode = BullseyeSearch.SortMode.Distance,
                     filterByLoS = false
                 };
