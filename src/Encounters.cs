@@ -163,15 +163,15 @@ namespace PokeTrainer
                     return;
                 }
             }
-            bool wanted = Safari.Active;
-            var wild = wanted ? Safari.PickEntry() : Pokedex.PickWild(tier, null);
+            bool inSafari = Safari.Active;
+            var wild = inSafari ? Safari.PickEntry() : Pokedex.PickWild(tier, null);
             if (wild == null) return;
-            bool shiny = wanted ? Safari.RollShiny() : Pokedex.RollShiny();
+            bool shiny = inSafari ? Safari.RollShiny() : Pokedex.RollShiny();
             var dir = Quaternion.Euler(0, Random.Range(0f, 360f), 0) * Vector3.forward;
             var pos = Plugin.GroundAt(trainer.footPosition + dir * 6f) + Vector3.up * 0.5f;
             var w = SpawnWild(wild, pos, shiny, false);
             if (!w) return;
-            if (wanted) Safari.Adopt(w, pos);
+            if (inSafari) Safari.Adopt(w, pos);
             Plugin.Instance.StartCoroutine(AnnounceWhenReady(w, false, trainer.master));
             Voice.Say("ash.wild", 0.5f, false, trainer.master);
             Plugin.Say(shiny ? $"<color=#ffe066>★ A wild SHINY {wild.name} appeared!</color>"
@@ -187,13 +187,13 @@ namespace PokeTrainer
             _ = pool.Count;
         }
 
-        static IEnumerator LegendaryArrives(Vector3 tpPos, Pokedex.Entry e)
+        static IEnumerator LegendaryArrives(Vector3 near, Pokedex.Entry e)
         {
             Plugin.Say("<color=#c792ea>The air grows heavy... something powerful is coming.</color>");
             Voice.Say("oak.legendary", 1f, true, null);
             yield return new WaitForSeconds(4f);
             var dir = Quaternion.Euler(0, Random.Range(0f, 360f), 0) * Vector3.forward;
-            var pos = Plugin.GroundAt(tpPos + dir * 18f) + Vector3.up * 1f;
+            var pos = Plugin.GroundAt(near + dir * 18f) + Vector3.up * 1f;
             bool shiny = Pokedex.RollShiny();
             var m = SpawnWild(e, pos, shiny, true);
             if (!m) yield break;

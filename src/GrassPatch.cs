@@ -41,16 +41,16 @@ namespace PokeTrainer
             if (!visited || near == float.MaxValue) return;
             if (roamers.Count >= 1 || roamCooldown > 0f || Roamer.Count >= 16) return;
             // In a safari the resident wild Pokemon wander through.
-            bool wanted = Safari.Active;
-            var entry = wanted ? Safari.PickEntry() : Pokedex.PickWild(Pokedex.CurrentTier(), null);
+            bool inSafari = Safari.Active;
+            var entry = inSafari ? Safari.PickEntry() : Pokedex.PickWild(Pokedex.CurrentTier(), null);
             if (entry == null) return;
             var off = Random.insideUnitCircle * Radius * 0.5f; // they walk the middle of the patch
             if (!Physics.Raycast(transform.position + new Vector3(off.x, 4f, off.y), Vector3.down,
                                  out var hit, 12f, LayerIndex.world.mask)) return;
             var pos = hit.point + Vector3.up * 1f;
-            var m = Encounters.SpawnWild(entry, pos, wanted ? Safari.RollShiny() : Pokedex.RollShiny(), false);
+            var m = Encounters.SpawnWild(entry, pos, inSafari ? Safari.RollShiny() : Pokedex.RollShiny(), false);
             if (!m) return;
-            if (wanted)
+            if (inSafari)
             {
                 Safari.Adopt(m, pos);
                 roamers.Add(m);
