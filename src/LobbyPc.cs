@@ -11,9 +11,9 @@ namespace PokeTrainer
         private int box;
         private static Texture2D arrow;
         private float k;
-        private Vector2 o;
+        private Vector2 origin;
         private GUIStyle txt;
-        private GUIStyle sh;
+        private GUIStyle txtShadow;
         private bool show;
         private bool inSelect;
         private bool loadoutOpen;
@@ -50,7 +50,7 @@ namespace PokeTrainer
         private void DrawCursor(Vector2 m)
         {
             if (Pad.Using) return;
-            var bounds = new Rect(o.x, o.y, 168f * k, 240f * k);
+            var bounds = new Rect(origin.x, origin.y, 168f * k, 240f * k);
             if (!bounds.Contains(m)) return;
             if (!arrow) arrow = MakeArrow();
             float sz = Mathf.Max(20f, 11f * k);
@@ -98,23 +98,23 @@ namespace PokeTrainer
         }
 
         // window coordinates (top-left origin) to screen points
-        private Rect R(float x, float y, float w, float h) => new Rect(o.x + x * k, o.y + y * k, w * k, h * k);
+        private Rect R(float x, float y, float w, float h) => new Rect(origin.x + x * k, origin.y + y * k, w * k, h * k);
         private void Img(Texture2D t, float x, float y, float w = -1f, float h = -1f)
         {
             if (t) GUI.DrawTexture(R(x, y, w < 0 ? t.width : w, h < 0 ? t.height : h), t);
         }
-        private void Part(Texture2D t, float x, float y, float sx, float sy, float sw, float sh2, float dw, float dh)
+        private void Part(Texture2D t, float x, float y, float sx, float sy, float sw, float sh, float dw, float dh)
         {
-            if (t) GUI.DrawTextureWithTexCoords(R(x, y, dw, dh), t, new Rect(sx / t.width, 1f - (sy + sh2) / t.height, sw / t.width, sh2 / t.height));
+            if (t) GUI.DrawTextureWithTexCoords(R(x, y, dw, dh), t, new Rect(sx / t.width, 1f - (sy + sh) / t.height, sw / t.width, sh / t.height));
         }
         private void Text(string s, float x, float y, float w, Color c, int size, TextAnchor al = TextAnchor.UpperLeft)
         {
-            txt.fontSize = sh.fontSize = Mathf.RoundToInt(size * k);
-            txt.alignment = sh.alignment = al;
-            sh.normal.textColor = new Color(0f, 0f, 0f, 0.7f);
+            txt.fontSize = txtShadow.fontSize = Mathf.RoundToInt(size * k);
+            txt.alignment = txtShadow.alignment = al;
+            txtShadow.normal.textColor = new Color(0f, 0f, 0f, 0.7f);
             txt.normal.textColor = c;
-            GUI.Label(new Rect(o.x + x * k + k * 0.7f, o.y + y * k + k * 0.7f, w * k, 30f * k), s, sh);
-            GUI.Label(new Rect(o.x + x * k, o.y + y * k, w * k, 30f * k), s, txt);
+            GUI.Label(new Rect(origin.x + x * k + k * 0.7f, origin.y + y * k + k * 0.7f, w * k, 30f * k), s, txtShadow);
+            GUI.Label(new Rect(origin.x + x * k, origin.y + y * k, w * k, 30f * k), s, txt);
         }
         private static void Fill(Rect r, Color c)
         {
@@ -127,10 +127,10 @@ namespace PokeTrainer
         private void OnGUI()
         {
             if (!show) return;                                       // outside character select / under the loadout editor
-            if (txt == null) { txt = new GUIStyle(GUI.skin.label) { richText = true, fontStyle = FontStyle.Bold, wordWrap = true, clipping = TextClipping.Overflow }; sh = new GUIStyle(txt); }
+            if (txt == null) { txt = new GUIStyle(GUI.skin.label) { richText = true, fontStyle = FontStyle.Bold, wordWrap = true, clipping = TextClipping.Overflow }; txtShadow = new GUIStyle(txt); }
             float height = Journey.Chosen >= 0 ? 222f : 70f;         // journey window height in window pixels
             k = Mathf.Min(Screen.width * 0.25f / 168f, Screen.height * 0.80f / height);
-            o = new Vector2(Screen.width * 0.565f - 168f * k * 0.5f, Mathf.Max(Screen.height * 0.07f, Screen.height * 0.84f - height * k));
+            origin = new Vector2(Screen.width * 0.565f - 168f * k * 0.5f, Mathf.Max(Screen.height * 0.07f, Screen.height * 0.84f - height * k));
             var list = Journey.Pc;
             int pagesN = Mathf.Max(1, (list.Count + Journey.BoxSize - 1) / Journey.BoxSize);
             box = Mathf.Clamp(box, 0, pagesN - 1);

@@ -104,11 +104,11 @@ namespace PokeTrainer
             target = target && !Weaken.HandsOff(target) ? target : FindTarget(body);
             // Power grows with level; legendaries and fully-evolved base forms get an extra bump.
             Pokedex.Entry data = Pokedex.Get(member.dex);
-            float grip = 0.7f + 0.6f * Mathf.Clamp01(member.level / 100f);
-            if (data != null && data.legendary) grip *= 1.25f;
-            else if (data != null && string.IsNullOrEmpty(data.evolvesInto) && data.isBaseForm) grip *= 1.15f;
+            float powerScale = 0.7f + 0.6f * Mathf.Clamp01(member.level / 100f);
+            if (data != null && data.legendary) powerScale *= 1.25f;
+            else if (data != null && string.IsNullOrEmpty(data.evolvesInto) && data.isBaseForm) powerScale *= 1.15f;
             var scaled = new Moves.MoveDef { name = mv.name, type = mv.type, shape = mv.shape, cooldown = mv.cooldown,
-                power = Mathf.RoundToInt(mv.power * Mathf.Max(1f, Plugin.FinisherPower.Value) * grip) };
+                power = Mathf.RoundToInt(mv.power * Mathf.Max(1f, Plugin.FinisherPower.Value) * powerScale) };
             MoveFxMsg.PlaySpecial("__finisher", mv.type + "|" + mv.name, body);  // name rides in detail
             Cry.Server(body, Cry.Kind.Name, 1f);
             Voice.Say("stadium.finisher", 1f, true, Voice.OwnerOf(body));

@@ -76,24 +76,24 @@ namespace PokeTrainer
         {
             var root = go.transform;
             var allT = go.GetComponentsInChildren<Transform>(true);
-            Transform Kt(string n) => System.Linq.Enumerable.FirstOrDefault(allT, t => t.name.Equals(n, System.StringComparison.OrdinalIgnoreCase));
+            Transform Find(string n) => System.Linq.Enumerable.FirstOrDefault(allT, t => t.name.Equals(n, System.StringComparison.OrdinalIgnoreCase));
             // Lateral axis from Thigh-to-Thigh when both thighs are found, root forward otherwise.
-            var right = Vector3.ProjectOnPlane(root.forward, Vector3.up);
-            var lt = Kt("LThigh"); var rt = Kt("RThigh");
-            if (lt && rt) { var d = Vector3.ProjectOnPlane(lt.position - rt.position, Vector3.up); if (d.sqrMagnitude > 1e-6f) right = Vector3.Cross(Vector3.up, d.normalized); }
-            if (right.sqrMagnitude < 1e-6f) right = Vector3.forward;
-            var Fi = Quaternion.Inverse(Quaternion.LookRotation(right.normalized, Vector3.up));
-            var Kup = Quaternion.LookRotation(right.normalized, Vector3.up);
-            Vector3 Ku(Vector3 w) => Fi * (w - root.position);
+            var forward = Vector3.ProjectOnPlane(root.forward, Vector3.up);
+            var lt = Find("LThigh"); var rt = Find("RThigh");
+            if (lt && rt) { var d = Vector3.ProjectOnPlane(lt.position - rt.position, Vector3.up); if (d.sqrMagnitude > 1e-6f) forward = Vector3.Cross(Vector3.up, d.normalized); }
+            if (forward.sqrMagnitude < 1e-6f) forward = Vector3.forward;
+            var toBody = Quaternion.Inverse(Quaternion.LookRotation(forward.normalized, Vector3.up));
+            var fromBody = Quaternion.LookRotation(forward.normalized, Vector3.up);
+            Vector3 InBody(Vector3 w) => toBody * (w - root.position);
             bool posed = false;
             foreach (var (s, p) in new[] { (1, "L"), (-1, "R") })
             {
-                var b = Kt(p + "Arm"); var f = Kt(p + "ForeArm"); var h = Kt(p + "Hand");
+                var b = Find(p + "Arm"); var f = Find(p + "ForeArm"); var h = Find(p + "Hand");
                 if (!b || !f || !h) continue;
-                float side = Mathf.Sign(Ku(b.position).x); if (side == 0) side = s;
-                var v1 = f.position - b.position; var d1 = (Kup * new Vector3(side * 0.16f, -1f, 0.04f)).normalized;
+                float side = Mathf.Sign(InBody(b.position).x); if (side == 0) side = s;
+                var v1 = f.position - b.position; var d1 = (fromBody * new Vector3(side * 0.16f, -1f, 0.04f)).normalized;
                 b.rotation = Quaternion.FromToRotation(v1, d1 * v1.magnitude) * b.rotation;
-                var v2 = h.position - f.position; var d2 = (Kup * new Vector3(side * 0.05f, -1f, 0.32f)).normalized;
+                var v2 = h.position - f.position; var d2 = (fromBody * new Vector3(side * 0.05f, -1f, 0.32f)).normalized;
                 f.rotation = Quaternion.FromToRotation(v2, d2 * v2.magnitude) * f.rotation;
                 posed = true;
             }
@@ -103,30 +103,30 @@ namespace PokeTrainer
             var cloudSel = new System.Collections.Generic.HashSet<Transform>();
             foreach (var s in go.GetComponentsInChildren<SkinnedMeshRenderer>(true)) foreach (var b2 in s.bones) if (b2) cloudSel.Add(b2);
             if (cloudSel.Count == 0) foreach (var t in go.GetComponentsInChildren<Transform>(true)) cloudSel.Add(t); // MeshFilter-only model: every transform counts
-            float cmx = 0f, czx = 0f; // extremes along the body axes (cloud minus root)
-            foreach (var c in cloudSel) { var u = Ku(c.position); cmx = Mathf.Max(cmx, Mathf.Abs(u.x)); czx = Mathf.Max(czx, Mathf.Abs(u.z)); }
-            bool useZ = czx > cmx * 1.25f;
-            float lat = useZ ? czx : cmx;
+            float maxX = 0f, maxZ = 0f; // extremes along the body axes (cloud minus root)
+            foreach (var c in cloudSel) { var u = InBody(c.position); maxX = Mathf.Max(maxX, Mathf.Abs(u.x)); maxZ = Mathf.Max(maxZ, Mathf.Abs(u.z)); }
+            bool useZ = maxZ > maxX * 1.25f;
+            float lat = useZ ? maxZ : maxX;
             if (lat <= 1e-4f) return;
-            System.Func<Vector3, float> Latv = useZ ? (Vector3 v) => v.z : (Vector3 v) => v.x;
+            System.Func<Vector3, float> Lateral = useZ ? (Vector3 v) => v.z : (Vector3 v) => v.x;
             foreach (int s in new[] { -1, 1 })
             {
                 Transform tip = null; float big = 0f;
                 foreach (var c in cloudSel)
                 {
-                    float v = Latv(Ku(c.position)) * s;
+                    float v = Lateral(InBody(c.position)) * s;
                     if (v > big) { big = v; tip = c; }
                 }
                 if (!tip || big < lat * 0.6f) continue; // no lateral bone -> no arm on this side
                 Transform parent = null;
                 for (var t = tip; t && t.parent && t != root; t = t.parent)
-                    if (Latv(Ku(t.parent.position)) * s < big * 0.3f) { parent = t; break; }
+                    if (Lateral(InBody(t.parent.position)) * s < big * 0.3f) { parent = t; break; }
                 if (!parent) continue;
                 var cur = tip.position - parent.position;
                 if (cur.sqrMagnitude < 1e-8f) continue;
-                if (Mathf.Abs((Fi * cur).normalized.y) > 0.5f) continue; // already hanging
+                if (Mathf.Abs((toBody * cur).normalized.y) > 0.5f) continue; // already hanging
                 var off = useZ ? new Vector3(0.06f, -1f, s * 0.22f) : new Vector3(s * 0.22f, -1f, 0.06f);
-                var des = (Kup * off).normalized * cur.magnitude;
+                var des = (fromBody * off).normalized * cur.magnitude;
                 parent.rotation = Quaternion.FromToRotation(cur, des) * parent.rotation;
             }
         }
