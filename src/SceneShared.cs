@@ -3,7 +3,7 @@ using UnityEngine.AddressableAssets;
 
 namespace PokeTrainer
 {
-    /// <summary>Shared basemodpack assets, resolved once at startup.</summary>
+    /// <summary>Shared base-game assets, resolved once at startup.</summary>
     public static class Assets
     {
         public static Shader HgShader;
