@@ -161,7 +161,7 @@ namespace PokeTrainer
             CharacterBody nearBoss = CharacterBody.readOnlyInstancesList.FirstOrDefault(b =>
                 b && (b.isBoss || b.isChampion) && b.healthComponent && b.healthComponent.alive
                 && b.teamComponent && b.teamComponent.teamIndex != TeamIndex.Player
-                && !Weaken.HandsOff(b)
+                && !Weaken.HandsOffAuto(b)
                 && Vector3.Distance(b.corePosition, trainerBody.corePosition) < radius * 2f);
             if (nearBoss)
             {

@@ -132,6 +132,26 @@ namespace PokeTrainer.Tests
         }
 
         [Fact]
+        public void ThePartnerLeavesAPassingMewtwoAlone()
+        {
+            // Mewtwo is the run's only legendary; as a champion it counts as a nearby boss
+            Game.Boot();
+            var others = Pokedex.All.Where(e => e.legendary && e.name != "Mewtwo").ToList();
+            others.ForEach(e => e.legendary = false);
+            try { Game.With("Bulbasaur"); }
+            finally { others.ForEach(e => e.legendary = true); }
+            Plugin.DebugKeys.Value = true;
+            try { Game.Press(KeyCode.F11, KeyCode.LeftControl); }
+            finally { Plugin.DebugKeys.Value = false; }
+            var legend = CharacterBody.readOnlyInstancesList.Single(HiddenLegend.IsRoaming);
+            Assert.Equal("Mewtwo", legend.GetDisplayName());
+            float hp = legend.healthComponent.health;
+
+            Frames.Run(8f);
+            Assert.Equal(hp, legend.healthComponent.health);
+        }
+
+        [Fact]
         public void TheCameoBeforeTheGiftStageDoesNotFollowIntoTheNextRun()
         {
             Game.NewRun();
